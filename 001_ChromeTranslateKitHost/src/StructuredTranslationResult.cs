@@ -1,0 +1,6 @@
+namespace ChromeTranslateKitHost;
+
+/// <summary>
+/// Translated text together with the number of chunks it was split into.
+/// </summary>
+internal sealed record StructuredTranslationResult(string Text, int ChunkCount);
