@@ -3,7 +3,7 @@ namespace BrivaNix;
 /// <summary>
 /// 画面表示文字列の入口です。
 /// </summary>
-internal static class Strings
+internal static partial class Strings
 {
     /// <summary>
     /// Plain constant, never passed through LanguageManager.T, so it keeps the same value in every
