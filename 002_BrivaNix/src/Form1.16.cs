@@ -312,7 +312,7 @@ namespace BrivaNix
                 if (!Directory.Exists(profilesDir))
                     Directory.CreateDirectory(profilesDir);
 
-                SafeFilePersistence.WriteAllTextAtomic(lastProfileFile, name, backupCurrentFile: true);
+                SafeFilePersistence.WriteAllTextAtomic(lastProfileFile, name, backupExisting: true);
             }
             catch
             {
@@ -623,7 +623,7 @@ namespace BrivaNix
                 RootConfig root = BuildRootConfig();
 
                 string json = JsonSerializer.Serialize(root, ProfileJsonOptions);
-                SafeFilePersistence.WriteAllTextAtomic(path, json, backupCurrentFile: true);
+                SafeFilePersistence.WriteAllTextAtomic(path, json, backupExisting: true);
 
                 return true;
             }

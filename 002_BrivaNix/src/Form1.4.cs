@@ -102,7 +102,7 @@ namespace BrivaNix
                         string json = System.Text.Json.JsonSerializer.Serialize(pkg, ProfileJsonOptions);
                         if (!Directory.Exists(profilesDir)) Directory.CreateDirectory(profilesDir);
                         if (_normalExitAccepted) return;
-                        SafeFilePersistence.WriteAllTextAtomic(savePath, json, backupPrevious: false);
+                        SafeFilePersistence.WriteAllTextAtomic(savePath, json, backupExisting: false);
                         // If the exit was accepted while the write was in progress, the file just
                         // written is deleted again so that no autosave is left behind after a
                         // normal exit.

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
+using Timer = System.Threading.Timer;
 
 namespace BrivaNix
 {
@@ -51,7 +52,7 @@ namespace BrivaNix
                     // options have looping off; otherwise each child would loop forever by itself.
                     var childOptions = options.Clone();
                     childOptions.LoopEnabled = false;
-                    // The interval is the gap between starts, or after the end in DropIfBusy mode;
+                    // The interval is the gap between starts, or after the end in Finish mode;
                     // negative values count as zero.
                     return StartLoopController(absPath, behavior, busyKey, childOptions, Math.Max(0, options.LoopIntervalMs));
                 }
@@ -205,9 +206,9 @@ namespace BrivaNix
             if (playback == null)
                 return Math.Max(50, loop.LoopIntervalMs);
 
-            // In DropIfBusy mode the next start waits for the sound to finish plus the gap, e.g. a
+            // In Finish mode the next start waits for the sound to finish plus the gap, e.g. a
             // 1200 ms clip with a 300 ms interval starts again after 1500 ms.
-            if (loop.Behavior == HudAudioPlaybackBehavior.DropIfBusy)
+            if (loop.Behavior == HudAudioPlaybackBehavior.Finish)
                 return Math.Max(1, playback.DurationMs + Math.Max(0, loop.LoopIntervalMs));
 
             return Math.Max(1, loop.LoopIntervalMs);
@@ -217,7 +218,7 @@ namespace BrivaNix
         {
             lock (_gate)
             {
-                if (behavior == HudAudioPlaybackBehavior.DropIfBusy)
+                if (behavior == HudAudioPlaybackBehavior.Finish)
                 {
                     if (_active.Any(x => !x.Disposed && string.Equals(x.BusyKey, busyKey, StringComparison.Ordinal)))
                         return null;
@@ -229,7 +230,7 @@ namespace BrivaNix
             }
 
             // The device and readers are built outside the lock so that file and device setup
-            // never blocks other callers; this means two DropIfBusy calls with the same key can
+            // never blocks other callers; this means two Finish calls with the same key can
             // both pass the check above.
             var playback = CreatePlayback(absPath, busyKey, options, parentBusyKey);
             if (playback == null || playback.Output == null)
@@ -701,9 +702,9 @@ namespace BrivaNix
 
             public void Start()
             {
-                if (Behavior == HudAudioPlaybackBehavior.DropIfBusy)
+                if (Behavior == HudAudioPlaybackBehavior.Finish)
                 {
-                    // DropIfBusy runs as a chain of one-shot timers, each delay set by the clip
+                    // Finish runs as a chain of one-shot timers, each delay set by the clip
                     // that just started; other behaviours use a fixed-period timer.
                     ScheduleFinishCycle(0);
                     return;
@@ -771,18 +772,5 @@ namespace BrivaNix
                 Timer = null;
             }
         }
-    }
-
-    internal sealed class UscAudioOutputDeviceOption
-    {
-        public UscAudioOutputDeviceOption(string key, string label)
-        {
-            // A null key falls back to "default" and a null label to an empty string.
-            Key = key ?? "default";
-            Label = label ?? string.Empty;
-        }
-
-        public string Key { get; }
-        public string Label { get; }
     }
 }

@@ -250,7 +250,7 @@ namespace BrivaNix
                 // When the saved device key matches no listed device (compared ignoring case), the
                 // summary shows the default device label.
                 string deviceText = UscAudioOutputHelper.EnumerateOutputDevices(_settings.AudioPlaybackBackend)
-                    .FirstOrDefault(x => string.Equals(x.Key, UscAudioOutputHelper.NormalizeOutputDeviceKey(_settings.AudioOutputDeviceKey), StringComparison.OrdinalIgnoreCase))?.Label
+                    .FirstOrDefault(x => string.Equals(x.Key, UscAudioOutputHelper.NormalizeOutputDeviceKey(_settings.AudioOutputDeviceKey), StringComparison.OrdinalIgnoreCase))?.DisplayName
                     ?? Strings.AudioOutputDeviceDefault;
                 int volumePercent = UscAudioOutputHelper.NormalizeMasterVolumePercent(_settings.AudioMasterVolumePercent);
                 _lblAudioOutputSummary.Text = string.Format(Strings.AudioOutputSummaryFormat, backendText, deviceText, volumePercent);

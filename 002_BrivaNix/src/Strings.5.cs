@@ -326,5 +326,11 @@ namespace BrivaNix
         public static string TranslationWindowGroup => LanguageManager.T("TranslationWindowGroup", "翻訳Window");
         public static string TranslationTestGroup => LanguageManager.T("TranslationTestGroup", "翻訳テスト");
         public static string TranslationRefreshShort => LanguageManager.T("TranslationRefreshShort", "更新");
+        public static string TranslationDownloadShort => LanguageManager.T("TranslationDownloadShort", "ダウンロード");
+        public static string TranslationModelDownloadRequired => LanguageManager.T("TranslationModelDownloadRequired", "この言語の組み合わせは言語Packのダウンロードが必要です。");
+        public static string TranslationPreparingModels => LanguageManager.T("TranslationPreparingModels", "言語Packを準備しています…");
+        public static string TranslationStatusDownloading => LanguageManager.T("TranslationStatusDownloading", "ダウンロード中…");
+        public static string TranslationModelPreparationComplete => LanguageManager.T("TranslationModelPreparationComplete", "言語Packの準備が完了しました。");
+        public static string TranslationStatusError => LanguageManager.T("TranslationStatusError", "エラー");
     }
 }

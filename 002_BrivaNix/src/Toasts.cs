@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using System.Timers;
-using BrivaNix.Helpers;
 
 namespace BrivaNix
 {

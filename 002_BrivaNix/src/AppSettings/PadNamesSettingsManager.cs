@@ -87,7 +87,7 @@ namespace BrivaNix.AppSettings
                 var path = AppPaths.PadNamesSettingsPath;
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 var json = JsonSerializer.Serialize(settings, JsonOptions);
-                SafeFilePersistence.WriteAllTextAtomic(path, json, createBackup: true);
+                SafeFilePersistence.WriteAllTextAtomic(path, json, backupExisting: true);
             }
             catch
             {
@@ -106,7 +106,7 @@ namespace BrivaNix.AppSettings
                 var path = AppPaths.PadNamesSettingsAutoSavePath;
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 var json = JsonSerializer.Serialize(settings, JsonOptions);
-                SafeFilePersistence.WriteAllTextAtomic(path, json, createBackup: false);
+                SafeFilePersistence.WriteAllTextAtomic(path, json, backupExisting: false);
             }
             catch
             {

@@ -66,7 +66,7 @@ namespace BrivaNix.Controllers
             }
 
             // Text that is neither a chord nor a parseable binding is shown as typed.
-            if (!ControllerBinding.TryParse(raw, out ControllerBinding? b))
+            if (!ControllerBinding.TryParse(raw, out ControllerBinding b))
             {
                 return raw;
             }
@@ -161,7 +161,7 @@ namespace BrivaNix.Controllers
         /// </summary>
         private static int GetChordSortKey(string part)
         {
-            if (!ControllerBinding.TryParse(part, out ControllerBinding? b))
+            if (!ControllerBinding.TryParse(part, out ControllerBinding b))
             {
                 return 10000;
             }

@@ -1,5 +1,4 @@
 using System.Threading;
-using BrivaNix.Services;
 
 namespace BrivaNix.Controllers
 {

@@ -607,14 +607,14 @@ namespace BrivaNix.Localization
         }
 
         
-        // Strict list of required key names is derived from Strings.cs (public static string properties)
+        // Strict list of required key names is derived from the Strings partials (public static string properties)
         // so adding new localizable strings does not require manual maintenance.
         private static readonly Lazy<HashSet<string>> RequiredKeys = new Lazy<HashSet<string>>(() =>
         {
             var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             try
             {
-                var t = typeof(BrivaNix.Localization.Strings);
+                var t = typeof(BrivaNix.Strings);
                 foreach (var p in t.GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
                 {
                     if (p.PropertyType == typeof(string))
