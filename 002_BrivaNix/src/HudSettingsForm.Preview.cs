@@ -5,13 +5,13 @@ sealed class UsDisplayNameTarget
     public HudSettingsForm.HudPreviewMode Mode { get; set; }
 
     /// <summary>
-    /// Derived view of Mode: setting false maps to Normal, so any other preview mode is lost when
+    /// Derived view of Mode: setting false maps to Default, so any other preview mode is lost when
     /// written through this property.
     /// </summary>
     public bool ForHyper
     {
         get => Mode == HudSettingsForm.HudPreviewMode.Hyper;
-        set => Mode = value ? HudSettingsForm.HudPreviewMode.Hyper : HudSettingsForm.HudPreviewMode.Normal;
+        set => Mode = value ? HudSettingsForm.HudPreviewMode.Hyper : HudSettingsForm.HudPreviewMode.Default;
     }
 
     public int TabIndex { get; set; }
