@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq.Expressions;
 using System.Reflection;
-using XInputNative;
+using static BrivaNix.Controllers.XInputNative;
 
 namespace BrivaNix.Controllers
 {
@@ -925,7 +925,7 @@ try { VirtualControllerConnected?.Invoke(slot); } catch { }
 
                 // Case-insensitive parse. A name that is not a member of the enum leaves btn null
                 // and nothing is sent.
-                if (Enum.TryParse(typeof(Nefarius.ViGEm.Client.Targets.DualShock4.DualShock4Button), buttonName, ignoreCase: true, out var e) && e != null)
+                if (Enum.Parse(typeof(Nefarius.ViGEm.Client.Targets.DualShock4.DualShock4Button), buttonName, ignoreCase: true) is var e && e != null)
                     btn = e;
 
                 if (btn != null)
