@@ -54,7 +54,7 @@ namespace BrivaNix
 
             try
             {
-                GetTranslationRuntime().ApplySettings(requireFullLanguage: false, suppressErrorDialogs: false);
+                GetTranslationRuntime().ApplySettings(rebuildLanguageCatalog: true, allowModelLoad: false);
             }
             catch
             {

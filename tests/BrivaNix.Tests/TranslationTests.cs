@@ -1,0 +1,118 @@
+using System.Runtime.ExceptionServices;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using BrivaNix;
+using BrivaNix.AppSettings;
+using BrivaNix.Translation;
+
+namespace BrivaNix.Tests;
+
+/// <summary>
+/// The runtime starts the translation host built beside the app, against a data folder made here
+/// (XDG_DATA_HOME): Local State naming the TranslateKit stand-in and one en_ja pack.
+/// </summary>
+public sealed class TranslationTests : IDisposable
+{
+    private readonly string _dataHome = Path.Combine(Path.GetTempPath(), "usc-translation-" + Guid.NewGuid().ToString("N"));
+    private readonly string _evidence = Path.Combine(AppContext.BaseDirectory, "Settings", "Translation", "chrome-confirmed-ready-pairs.json");
+    private readonly string _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+    public TranslationTests()
+    {
+        string userData = Path.Combine(_dataHome, "Google", "Chrome", "User Data");
+        string pack = Path.Combine(userData, "TranslateKit", "en_ja");
+        Directory.CreateDirectory(pack);
+        File.WriteAllText(Path.Combine(pack, "words.tsv"), "hello\tこんにちは\nworld\t世界\n");
+        string library = Path.Combine(userData, "TranslateKit", "libtranslatekit.so");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "libtranslatekit.so"), library);
+        var packages = new Dictionary<string, string> { ["en_ja_path"] = pack };
+        File.WriteAllText(Path.Combine(userData, "Local State"), JsonSerializer.Serialize(new
+        {
+            on_device_translation = new { translate_kit_binary_path = library, translate_kit_packages = packages }
+        }));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+        File.Delete(_evidence);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
+        Directory.Delete(_dataHome, recursive: true);
+        File.Delete(_evidence);
+    }
+
+    [Fact]
+    public void SelectionIsTranslatedOrReportedAsNeedingDownload()
+    {
+        var settings = new MainSettings();
+        settings.Translation.Enabled = true;
+        settings.Translation.DefaultTargetLanguage = "ja";
+        string empty = "-", installed = null, missing = null;
+        OnUiThread(async () =>
+        {
+            using var runtime = new TranslationRuntimeController(settings, () => { });
+            await runtime.TranslateSelectionAsync("");
+            empty = runtime.ResultWindow?.DisplayedText;
+            await runtime.TranslateSelectionAsync("Hello world");
+            installed = runtime.ResultWindow!.DisplayedText;
+            settings.Translation.DefaultTargetLanguage = "de";
+            await runtime.TranslateSelectionAsync("Hello world");
+            missing = runtime.ResultWindow.DisplayedText;
+        });
+
+        Assert.Null(empty);
+        Assert.Equal("こんにちは 世界", installed);
+        Assert.True(ChromeConfirmedReadyPairStore.IsConfirmedReady("en", "ja"));
+        Assert.Equal(Strings.TranslationModelDownloadRequired + Environment.NewLine + "en → de", missing);
+    }
+
+    [Fact]
+    public void SettingsSurviveSaveAndLoadAndNormalizeClamps()
+    {
+        string path = AppPaths.MainSettingsPath;
+        bool existed = File.Exists(path);
+        try
+        {
+            var settings = new MainSettings();
+            settings.Translation = new TranslationSettings { Enabled = true, Shortcut = "F15", DefaultTargetLanguage = "ja", WindowX = 40 };
+            settings.Translation.AdditionalLanguages.Add("de");
+            MainSettingsManager.Save(settings);
+            Assert.True(settings.Translation.ContentEquals(MainSettingsManager.Load().Translation));
+        }
+        finally
+        {
+            if (!existed) { File.Delete(path); File.Delete(path + ".bak"); }
+        }
+
+        var odd = new TranslationSettings { Shortcut = "A", BackgroundOpacityPercent = 0, WrapCharacters = 9999 };
+        odd.Normalize();
+        Assert.Equal(("F13", 10, 200), (odd.Shortcut, odd.BackgroundOpacityPercent, odd.WrapCharacters));
+    }
+
+    /// <summary>
+    /// Runs the body on a thread with a message loop, as the app's own UI thread runs it.
+    /// </summary>
+    private static void OnUiThread(Func<Task> body)
+    {
+        Exception failure = null;
+        var thread = new Thread(() =>
+        {
+            var context = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            context.Post(async _ =>
+            {
+                try { await body(); }
+                catch (Exception ex) { failure = ex; }
+                finally { Application.ExitThread(); }
+            }, null);
+            Application.Run();
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (failure != null)
+            ExceptionDispatchInfo.Capture(failure).Throw();
+    }
+}
