@@ -54,12 +54,12 @@ public sealed class TranslationTests : IDisposable
         {
             using var runtime = new TranslationRuntimeController(settings, () => { });
             await runtime.TranslateSelectionAsync("");
-            empty = runtime.ResultWindow?.DisplayedText;
+            empty = Window()?.DisplayedText;
             await runtime.TranslateSelectionAsync("Hello world");
-            installed = runtime.ResultWindow!.DisplayedText;
+            installed = Window().DisplayedText;
             settings.Translation.DefaultTargetLanguage = "de";
             await runtime.TranslateSelectionAsync("Hello world");
-            missing = runtime.ResultWindow.DisplayedText;
+            missing = Window().DisplayedText;
         });
 
         Assert.Null(empty);
@@ -90,6 +90,8 @@ public sealed class TranslationTests : IDisposable
         odd.Normalize();
         Assert.Equal(("F13", 10, 200), (odd.Shortcut, odd.BackgroundOpacityPercent, odd.WrapCharacters));
     }
+
+    private static TranslationResultWindow Window() => Application.OpenForms.OfType<TranslationResultWindow>().SingleOrDefault();
 
     /// <summary>
     /// Runs the body on a thread with a message loop, as the app's own UI thread runs it.

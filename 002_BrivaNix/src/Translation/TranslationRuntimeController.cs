@@ -37,8 +37,6 @@ internal sealed class TranslationRuntimeController : IDisposable
 
     private TranslationSettings Settings => _mainSettings.Translation ??= new TranslationSettings();
 
-    internal TranslationResultWindow? ResultWindow => _window;
-
     /// <summary>
     /// allowModelLoad lets the call start the background prime, which runs the host; without it
     /// only the catalog and the window are brought up to date.
@@ -206,9 +204,12 @@ internal sealed class TranslationRuntimeController : IDisposable
     {
         string folder = Path.Combine(AppContext.BaseDirectory, HostName);
         string exe = Path.Combine(folder, HostName + ".exe");
+        string dll = Path.Combine(folder, HostName + ".dll");
+        if (!File.Exists(exe) && !File.Exists(dll))
+            throw new FileNotFoundException("HOST_NOT_FOUND", dll);
         var start = File.Exists(exe)
             ? new ProcessStartInfo(exe)
-            : new ProcessStartInfo("dotnet", "\"" + Path.Combine(folder, HostName + ".dll") + "\"");
+            : new ProcessStartInfo("dotnet", "\"" + dll + "\"");
         start.UseShellExecute = false;
         start.CreateNoWindow = true;
         start.RedirectStandardInput = true;
