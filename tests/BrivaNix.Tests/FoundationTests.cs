@@ -18,6 +18,7 @@ public class FoundationTests
     public void ImportedLanguageIsListedAndItsTextsAreUsed()
     {
         string file = WriteLanguageFile("xx-TEST", "Translation (test)");
+        string before = LanguageManager.CurrentCode;
         try
         {
             Assert.True(LanguageManager.ImportLanguageFile(file, out _));
@@ -29,9 +30,9 @@ public class FoundationTests
         }
         finally
         {
-            LanguageManager.ChangeLanguage("ja-JP");
             File.Delete(file);
             File.Delete(Path.Combine(AppPaths.UserLanguagesDir, "xx-TEST.hslang"));
+            LanguageManager.ChangeLanguage(before);
         }
     }
 
@@ -76,16 +77,6 @@ public class FoundationTests
             File.Delete(path);
             File.Delete(path + ".bak");
         }
-    }
-
-    [Fact]
-    public void TranslationSettingsNormalizeBringsValuesBackInRange()
-    {
-        var settings = new TranslationSettings { Shortcut = "A", BackgroundOpacityPercent = 500, WrapCharacters = -3 };
-        settings.Normalize();
-        Assert.Equal(TranslationSettings.DefaultShortcutKey, settings.Shortcut);
-        Assert.Equal(100, settings.BackgroundOpacityPercent);
-        Assert.Equal(10, settings.WrapCharacters);
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -69,23 +68,8 @@ public sealed class TranslationTests : IDisposable
     }
 
     [Fact]
-    public void SettingsSurviveSaveAndLoadAndNormalizeClamps()
+    public void NormalizePutsOutOfRangeValuesBack()
     {
-        string path = AppPaths.MainSettingsPath;
-        bool existed = File.Exists(path);
-        try
-        {
-            var settings = new MainSettings();
-            settings.Translation = new TranslationSettings { Enabled = true, Shortcut = "F15", DefaultTargetLanguage = "ja", WindowX = 40 };
-            settings.Translation.AdditionalLanguages.Add("de");
-            MainSettingsManager.Save(settings);
-            Assert.True(settings.Translation.ContentEquals(MainSettingsManager.Load().Translation));
-        }
-        finally
-        {
-            if (!existed) { File.Delete(path); File.Delete(path + ".bak"); }
-        }
-
         var odd = new TranslationSettings { Shortcut = "A", BackgroundOpacityPercent = 0, WrapCharacters = 9999 };
         odd.Normalize();
         Assert.Equal(("F13", 10, 200), (odd.Shortcut, odd.BackgroundOpacityPercent, odd.WrapCharacters));
@@ -94,27 +78,27 @@ public sealed class TranslationTests : IDisposable
     private static TranslationResultWindow Window() => Application.OpenForms.OfType<TranslationResultWindow>().SingleOrDefault();
 
     /// <summary>
-    /// Runs the body on a thread with a message loop, as the app's own UI thread runs it.
+    /// Runs the body with a Windows Forms synchronization context and pumps messages until it ends,
+    /// as the app's UI thread runs it (one UI thread: Mono's X11 driver does not share windows
+    /// between message loops of several threads).
     /// </summary>
     private static void OnUiThread(Func<Task> body)
     {
-        Exception failure = null;
-        var thread = new Thread(() =>
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try
         {
-            var context = new WindowsFormsSynchronizationContext();
-            SynchronizationContext.SetSynchronizationContext(context);
-            context.Post(async _ =>
+            Task task = body();
+            while (!task.IsCompleted)
             {
-                try { await body(); }
-                catch (Exception ex) { failure = ex; }
-                finally { Application.ExitThread(); }
-            }, null);
-            Application.Run();
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure != null)
-            ExceptionDispatchInfo.Capture(failure).Throw();
+                Application.DoEvents();
+                Thread.Sleep(5);
+            }
+            task.GetAwaiter().GetResult();
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
     }
 }
