@@ -648,22 +648,11 @@ namespace BrivaNix
             return btn;
         }
 
+        /// <summary>Absolute path of a profile-relative asset, the active creator theme's files first.</summary>
         private static string ResolveProfileAsset(string rel)
         {
             if (string.IsNullOrWhiteSpace(rel)) return "";
-            string fromCreator = LuxuryCreatorProtection.TryResolveAssetAbsoluteForCurrentProfile(rel);
-            if (!string.IsNullOrWhiteSpace(fromCreator) && File.Exists(fromCreator)) return fromCreator;
-            return Path.IsPathRooted(rel) ? rel : Path.Combine(ProfileContext.ActiveProfileDir, rel.Replace('/', Path.DirectorySeparatorChar));
-        }
-
-        /// <summary>Copies a chosen file into the profile's icons/hud folder; returns its profile-relative path.</summary>
-        private static string ImportFileToProfile(string srcAbs, string prefix)
-        {
-            string ext = (Path.GetExtension(srcAbs) ?? "").ToLowerInvariant();
-            string rel = $"icons/hud/{prefix}_{DateTime.Now:yyyyMMdd_HHmmss_fff}{ext}";
-            _ = ProfileContext.ActiveHudIconsDir;
-            File.Copy(srcAbs, ResolveProfileAsset(rel), overwrite: true);
-            return rel;
+            return Path.IsPathRooted(rel) ? rel : UsLabelAssetFileHelper.ResolveExistingAbsoluteFromProfileRelative(rel);
         }
 
         private void RunUi(Action action, string errorTitle, string errorFormat)
@@ -861,7 +850,7 @@ namespace BrivaNix
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 RunUi(() =>
                 {
-                    string rel = ImportFileToProfile(dlg.FileName, "luxury_image");
+                    string rel = UsLabelAssetFileHelper.ImportImageToProfile(dlg.FileName);
                     Edit(m => GetOrCreateImageMode(m).ImagePath = rel);
                     ApplyModeToUi(_currentMode, false);
                 }, Strings.LuxuryImportErrorTitle, Strings.LuxuryImportFailedMessageFormat);

@@ -203,7 +203,7 @@ namespace BrivaNix
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
             RunUi(() =>
             {
-                apply(ImportFileToProfile(dlg.FileName, "luxury_sound"));
+                apply(UsLabelAssetFileHelper.ImportAudioToProfileWav(dlg.FileName));
                 ApplyModeToUi(_currentMode, false);
             }, Strings.LuxuryImportErrorTitle, Strings.LuxuryImportFailedMessageFormat);
         }
