@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text.Json;
 using System.Windows.Forms;
@@ -22,7 +20,6 @@ namespace BrivaNix
     {
         private const int MaxRecentThemeItems = 10;
         private const string ConfigEntryName = "luxury_challenger.json";
-        private const string TestPlaybackKey = "luxury_challenger_test";
 
         private static readonly HudPreviewMode[] AllModes =
         {

@@ -227,7 +227,7 @@ namespace BrivaNix
             PlaySoundRel(GetSoundRel(GetOrCreateSoundMode(_currentMode), key), key);
         }
 
-        /// <summary>Plays a profile-relative sound with the current mode's options (WAV only).</summary>
+        /// <summary>Plays a profile-relative sound with the current mode's options through the HUD's preview player.</summary>
         private void PlaySoundRel(string rel, string eventKey)
         {
             var s = GetOrCreateSoundMode(_currentMode);
@@ -239,9 +239,6 @@ namespace BrivaNix
             }
             string mode = SoundEventSuffix.ContainsKey(eventKey ?? "") ? (string)GetSoundEventValue(s, "PlaybackModeOn", eventKey) : "";
             if (string.IsNullOrWhiteSpace(mode)) mode = s.PlaybackMode;
-            var behavior = mode == "restart" ? HudAudioPlaybackBehavior.Restart
-                : mode == "overlap" ? HudAudioPlaybackBehavior.Overlap
-                : HudAudioPlaybackBehavior.Finish;
             bool adv = s.EnableAdvancedOptions;
             var options = UscAudioOutputHelper.ApplyGlobalOutputSettings(new HudAudioPlaybackOptions
             {
@@ -256,10 +253,10 @@ namespace BrivaNix
                 options.DirectSoundDeviceGuid = guid;
             else if (device.StartsWith("waveout:", StringComparison.OrdinalIgnoreCase) && int.TryParse(device.Substring("waveout:".Length), out int n))
                 options.OutputDeviceNumber = n;
-            HudAudioEngine.PlayWav(abs, behavior, TestPlaybackKey, options);
+            HyperHudForm.PlayAdjustedWavPreview(abs, s.PlaybackRatePercent, options.VolumePercent, s.ReverbPercent, mode, options);
         }
 
-        private void StopTestPlayback() => HudAudioEngine.StopByKey(TestPlaybackKey);
+        private void StopTestPlayback() => HyperHudForm.StopAdjustedWavPreviewAll();
 
         private void RefreshSoundOutputDeviceList(string key = null)
         {
