@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Windows.Forms;
 using BrivaNix;
 using BrivaNix.Controllers;
@@ -7,28 +6,6 @@ namespace BrivaNix.Tests;
 
 public class InputTests
 {
-    // The provider reads joysticks only through winmm P/Invokes, which have no stand-in on this
-    // host yet, so its conversion steps are driven directly.
-    private static object CallPrivate(object target, Type type, string name, params object[] args)
-        => type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)!.Invoke(target, args);
-
-    [Fact]
-    public void WinMMProvider_TurnsButtonsPovAndAxesIntoBindingsAndAnalog()
-    {
-        var t = typeof(WinMMJoystickProvider);
-        var buttons = ((IEnumerable<ControllerBinding>)CallPrivate(null, t, "DecodeButtons", 0b101u, 1u)).Select(b => b.ToString());
-        Assert.Equal(new[] { "WinMM:J2:B1", "WinMM:J2:B3" }, buttons);
-
-        Assert.Equal("R", CallPrivate(null, t, "DecodePov4Way", 9000));
-        Assert.Null(CallPrivate(null, t, "DecodePov4Way", 4500));   // diagonal reads as centered
-        Assert.Null(CallPrivate(null, t, "DecodePov4Way", 0xFFFF));
-
-        using var provider = new WinMMJoystickProvider();
-        var ji = new WinMMNative.JOYINFOEX { dwXpos = 0, dwYpos = 0, dwZpos = 32768, dwRpos = 32768, dwUpos = 65535, dwVpos = 0 };
-        var analog = (NonXInputAnalogState)CallPrivate(provider, t, "BuildAnalogStateFromJoyInfo", 0u, ji);
-        Assert.Equal(new NonXInputAnalogState(short.MinValue, short.MaxValue, 0, 0, 255, 0), analog);
-    }
-
     [Fact]
     public void SystemInputSwitchRouter_RoutesKnownKeysAndRegistersProbes()
     {

@@ -1,0 +1,132 @@
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Windows.Forms;
+using BrivaNix;
+using BrivaNix.Controllers;
+
+namespace BrivaNix.Tests;
+
+// Keys, mouse and pads come from the native stand-in stubs/winput (libwinput.so beside the
+// assemblies): lines fed here are the physical input, and its output record is what was sent.
+public class NativeInputTests
+{
+    private delegate IntPtr LowLevelProc(int nCode, IntPtr wParam, IntPtr lParam);
+
+    [DllImport("libwinput.so")] private static extern int winput_feed(string line);
+    [DllImport("libwinput.so")] private static extern int winput_output(StringBuilder buf, int size);
+    [DllImport("libwinput.so")] private static extern IntPtr SetWindowsHookExW(int id, LowLevelProc proc, IntPtr module, uint thread);
+    [DllImport("libwinput.so")] private static extern bool UnhookWindowsHookEx(IntPtr hook);
+
+    private static string TakeOutput()
+    {
+        var sb = new StringBuilder(1 << 16);
+        winput_output(sb, sb.Capacity);
+        return sb.ToString();
+    }
+
+    // Pumps messages too: pads are polled on a WinForms timer, and events may be posted to this thread.
+    private static void WaitFor(Func<bool> done)
+    {
+        var until = DateTime.UtcNow.AddSeconds(5);
+        while (!done() && DateTime.UtcNow < until) { Application.DoEvents(); System.Threading.Thread.Sleep(5); }
+    }
+
+    [Fact]
+    public void KeyboardHook_RaisesFedKeysAndSwallowsHandledOnes()
+    {
+        var seen = new List<string>();
+        using (var hook = new GlobalKeyboardHook())
+        {
+            hook.KeyDown += (_, e) => { seen.Add("down " + e.KeyCode); e.Handled = e.KeyCode == Keys.B; };
+            hook.KeyUp += (_, e) => seen.Add("up " + e.KeyCode);
+            Assert.Equal(0, winput_feed("down A"));
+            Assert.Equal(0, winput_feed("up A"));
+            Assert.Equal(1, winput_feed("down B"));
+            Assert.Equal(0, winput_feed("up B"));
+        }
+        Assert.Equal(0, winput_feed("down C"));   // unhooked: nothing raised
+        winput_feed("up C");
+        Assert.Equal(new[] { "down A", "up A", "down B", "up B" }, seen);
+    }
+
+    [Fact]
+    public void KeyOutput_SendsChordMarkedAsTheProgramsOwnInput()
+    {
+        var raw = new List<(int vk, int flags, IntPtr extra)>();
+        var raised = new List<Keys>();
+        LowLevelProc proc = (code, w, l) =>
+        {
+            raw.Add((Marshal.ReadInt32(l, 0), Marshal.ReadInt32(l, 8), Marshal.ReadIntPtr(l, 16)));
+            return IntPtr.Zero;
+        };
+        IntPtr rawHook = SetWindowsHookExW(13, proc, IntPtr.Zero, 0);
+        TakeOutput();
+        using (var hook = new GlobalKeyboardHook())
+        {
+            hook.KeyDown += (_, e) => raised.Add(e.KeyCode);
+            KeyOutput.SendKeyStrokeChord(new List<Keys> { Keys.A, Keys.Left }, false, true, false, false);
+        }
+        UnhookWindowsHookEx(rawHook);
+        GC.KeepAlive(proc);
+
+        Assert.Equal("down ControlKey\ndown A\ndown Left\nup Left\nup A\nup ControlKey\n", TakeOutput());
+        Assert.Equal(new[] { 0x11, 0x41, 0x25, 0x25, 0x41, 0x11 }, raw.Select(r => r.vk));
+        Assert.All(raw, r => Assert.Equal((0x10, UscInjectedInputMarker.ExtraInfo), (r.flags & 0x10, r.extra)));
+        Assert.Equal(0x01, raw[2].flags & 0x01);   // Left arrow goes out as an extended key
+        Assert.Empty(raised);
+    }
+
+    [Fact]
+    public void ControllerManager_RaisesButtonsOfThePadInSlot0()
+    {
+        var seen = new List<string>();
+        var manager = new ControllerManager();
+        manager.ButtonDown += b => seen.Add("down " + b);
+        manager.ButtonUp += b => seen.Add("up " + b);
+        try
+        {
+            winput_feed("pad 0 buttons=A");
+            manager.Start();
+            WaitFor(() => seen.Count > 0);
+            winput_feed("pad 0 buttons=");
+            WaitFor(() => seen.Count > 1);
+        }
+        finally
+        {
+            manager.Stop();
+            manager.Dispose();
+            winput_feed("pad 0 off");
+        }
+        Assert.Equal(new[] { "down XInput:A", "up XInput:A" }, seen);
+    }
+
+    [Fact]
+    public void WinMMProvider_TurnsPolledButtonsPovAndAxesIntoBindingsAndAnalog()
+    {
+        var seen = new List<string>();
+        var analog = new List<NonXInputAnalogState>();
+        using var provider = new WinMMJoystickProvider { EnableAnalogAxes = true };
+        provider.ButtonDown += b => { lock (seen) seen.Add("down " + b); };
+        provider.ButtonUp += b => { lock (seen) seen.Add("up " + b); };
+        provider.AnalogStateUpdatedByDevice += (_, s) => { lock (analog) analog.Add(s); };
+        try
+        {
+            winput_feed("joy 1 buttons=1+3 pov=9000 x=0 y=0 z=32768 r=32768 u=65535 v=0");
+            provider.Start();
+            WaitFor(() => { lock (seen) return seen.Count >= 3; });
+            winput_feed("joy 1 buttons=1 pov=4500 x=0 y=0 z=32768 r=32768 u=65535 v=0");   // diagonal reads as centered
+            WaitFor(() => { lock (seen) return seen.Count >= 5; });
+        }
+        finally
+        {
+            provider.Stop();
+            winput_feed("joy 1 off");
+        }
+        // Events are posted to the test's context, which may reorder those of one poll.
+        string[] got;
+        lock (seen) got = seen.ToArray();
+        Assert.Equal(new[] { "down WinMM:J2:B1", "down WinMM:J2:B3", "down WinMM:J2:POV:R" }, got.Take(3).OrderBy(x => x));
+        Assert.Equal(new[] { "up WinMM:J2:B3", "up WinMM:J2:POV:R" }, got.Skip(3).Take(2).OrderBy(x => x));
+        Assert.Equal(new NonXInputAnalogState(short.MinValue, short.MaxValue, 0, 0, 255, 0), analog[0]);
+    }
+}
