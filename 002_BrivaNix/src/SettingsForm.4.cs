@@ -825,7 +825,5 @@ namespace BrivaNix
             });
         }
 
-        private sealed partial record HidHideSelection(bool AutoAll, List<string> Keys);
-
     }
 }
