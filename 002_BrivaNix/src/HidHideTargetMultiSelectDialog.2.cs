@@ -673,7 +673,7 @@ namespace BrivaNix
             {
                 // The 30 ms interval sets how often the controller is polled and how finely the
                 // 350 ms debounce is checked.
-                if (_camPollTimer == null) _camPollTimer = new Timer { Interval = 30 };
+                if (_camPollTimer == null) _camPollTimer = new System.Windows.Forms.Timer { Interval = 30 };
                 _camPollTimer.Tick -= CamPollTimer_Tick;
                 _camPollTimer.Tick += CamPollTimer_Tick;
                 _camPollTimer.Start();

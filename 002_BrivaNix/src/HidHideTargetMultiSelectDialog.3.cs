@@ -1,15 +1,7 @@
 using BrivaNix.AppSettings;
-using BrivaNix.Core;
-using BrivaNix.Drawing;
-using BrivaNix.Input;
-using BrivaNix.UI;
-using BrivaNix.WinForms;
-using BrivaNix.Win32;
 using NAudio.CoreAudioApi;
 using NAudio.Mixer;
 using NAudio.Wave;
-using Nefarius.ViGEm.Client;
-using BrivaNix.Diagnostics;
 using System.Windows.Input;
 using System;
 using System.Collections.Concurrent;

@@ -20,9 +20,6 @@ namespace BrivaNix
         [DllImport("user32.dll")]
         private static extern bool UpdateWindow(IntPtr hWnd);
 
-        [DllImport("user32.dll")]
-        private static extern bool GetClientRect(IntPtr hWnd, out RECT lpRect);
-
         // ListView messages/styles
         private const int LVM_FIRST = 0x1000;
         private const int LVM_SETEXTENDEDLISTVIEWSTYLE = LVM_FIRST + 54;
@@ -119,9 +116,6 @@ namespace BrivaNix
         private readonly Label _hdrCol1;
         private readonly Panel _hdrDivider;
         private readonly Label _lblSelected;
-
-        // Blue header fill window
-        private HeaderBlueBackgroundWindow? _headerBlue;
 
         // Column fit
         private bool _inFitColumns = false;

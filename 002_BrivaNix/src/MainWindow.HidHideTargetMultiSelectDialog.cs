@@ -1,7 +1,3 @@
-using BrivaNix.Controls;
-
-using ReaLTaiizor.Controls;
-
 using System;
 using System.Collections.Generic;
 using System.Data;
