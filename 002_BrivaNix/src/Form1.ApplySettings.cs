@@ -72,6 +72,7 @@ namespace BrivaNix
             }
 
             AccessibilityShortcutSuppressor.ApplyOrRestore(mainSettings.DisableAccessibilityShortcuts);
+            StartupRegistration.Apply(mainSettings.RunAtStartup);
 
             try
             {
