@@ -429,6 +429,7 @@ _baseShowAllPressedStatesOnHud = _settings.ShowAllPressedStatesOnHud;
         {
             // The settings form is a preview/cancel dialog only — same as Cancel. Never block close with
             // "Discard changes?" (slider vs JSON drift vs styles would otherwise trap the user).
+            if (!_acceptedClose && e.CloseReason == CloseReason.UserClosing) DiscardChanges();
         }
         private bool SaveChanges(bool showMessageOnSuccess)
         {
@@ -457,6 +458,7 @@ _baseShowAllPressedStatesOnHud = _settings.ShowAllPressedStatesOnHud;
             }
 
             UpdateDirty();
+            _acceptedClose = true;
             Close();
         }
 
