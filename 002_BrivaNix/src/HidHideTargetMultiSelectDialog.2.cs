@@ -84,6 +84,11 @@ namespace BrivaNix
         {
             try
             {
+                bool denied = LooksLikeHidHideAccessDenied($"exit={rr?.ExitCode} {rr?.StdErr}");
+                MessageBox.Show(this,
+                    denied ? Strings.HidHideCliDeniedMessage : Strings.HidHideCliGenericFailMessage,
+                    denied ? Strings.HidHideCliDeniedTitle : Strings.HidHideCliGenericFailTitle,
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             catch { }
         }
