@@ -84,6 +84,11 @@ namespace BrivaNix
         {
             try
             {
+                bool denied = LooksLikeHidHideAccessDenied($"exit={rr?.ExitCode} {rr?.StdErr}");
+                MessageBox.Show(this,
+                    denied ? Strings.HidHideCliDeniedMessage : Strings.HidHideCliGenericFailMessage,
+                    denied ? Strings.HidHideCliDeniedTitle : Strings.HidHideCliGenericFailTitle,
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             catch { }
         }
@@ -673,7 +678,7 @@ namespace BrivaNix
             {
                 // The 30 ms interval sets how often the controller is polled and how finely the
                 // 350 ms debounce is checked.
-                if (_camPollTimer == null) _camPollTimer = new Timer { Interval = 30 };
+                if (_camPollTimer == null) _camPollTimer = new System.Windows.Forms.Timer { Interval = 30 };
                 _camPollTimer.Tick -= CamPollTimer_Tick;
                 _camPollTimer.Tick += CamPollTimer_Tick;
                 _camPollTimer.Start();
