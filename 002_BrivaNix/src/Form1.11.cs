@@ -1,9 +1,5 @@
 using BrivaNix.AppSettings;
 using BrivaNix.Controllers;
-using BrivaNix.AntiMicro;
-using BrivaNix.UI.Theme;
-using BrivaNix.UI.Controls;
-using BrivaNix.UI.Overlay;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

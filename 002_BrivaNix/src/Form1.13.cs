@@ -5,7 +5,6 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Net.Sockets; using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
-using System.Runtime.Loader;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -15,8 +14,6 @@ using Nefarius.ViGEm.Client.Targets;
 using Nefarius.ViGEm.Client.Targets.DualShock4;
 using BrivaNix.Localization;
 using BrivaNix.AppSettings;       // AppSettings の settings クラスを使うため
-using BrivaNix.DiffCopy;
-using BrivaNix.TabManagement;
 using BrivaNix.TrayApp;
 using NAudio.CoreAudioApi;
 using DecFloat = System.Decimal;

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using BrivaNix.AppSettings;
 using BrivaNix.Controllers;
-using BrivaNix.Utils;
 using System.Linq;
 using System.Drawing;
 

@@ -5,7 +5,6 @@ using System.Numerics;
 using System.Text.Json;
 using BrivaNix.AppSettings;
 using BrivaNix.Controllers;
-using BrivaNix.Ui;
 using Microsoft.Win32;
 using Nefarius.ViGEm.Client;
 using Nefarius.ViGEm.Client.Targets.Xbox360;
@@ -132,7 +131,7 @@ namespace BrivaNix
                         if (cfg == null || cfg.Upper == null)
                             continue;
 
-                        if ((ExecMode)cfg.Upper.Mode != ExecMode.Xbox360Output)
+                        if (cfg.Upper.Mode != KeyMode.KeyInput)
                             continue;
 
                         string raw = cfg.Upper.KeyText?.Trim() ?? string.Empty;

@@ -17,7 +17,6 @@ using System.Security.Principal;
 using System.Windows.Forms;
 using System.Windows.Forms.Layout;
 using BrivaNix.Controllers;
-using BrivaNix.Engines;
 using Nefarius.ViGEm.Client;
 using Nefarius.ViGEm.Client.Targets;
 using Nefarius.ViGEm.Client.Targets.Xbox360;

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Runtime.Loader;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Linq;

@@ -1,5 +1,4 @@
 using BrivaNix.Controllers;
-using BrivaNix.Properties;
 
 namespace BrivaNix
 {

@@ -1,5 +1,4 @@
 using BrivaNix.Localization;
-using BrivaNix.Theming;
 using NAudio.CoreAudioApi;
 using Microsoft.Win32;
 using System;
@@ -115,10 +114,9 @@ public partial class Form1 : Form
         // Cancelling Opening suppresses the default edit menu, so the read-only capture box can't
         // be pasted into or cleared by right-click.
         row.Upper.txtKey.ContextMenuStrip.Opening += (_, e) => { e.Cancel = true; };
-        // The upper capture takes keyboard input only (MouseScanCode false), while the lower one
-        // also accepts mouse buttons; KeyText_Click and friends read this Tag to decide what to
-        // capture.
-        row.Upper.txtKey.Tag = new KeyCaptureMeta(WithMods: true, WithScanCode: true, NoneOption: true, MouseScanCode: false);
+        // The upper capture is the input side (IsOutputSide false), the lower one the output
+        // side; KeyText_Click and friends read this Tag to decide what to capture.
+        row.Upper.txtKey.Tag = new KeyCaptureMeta(AllowChord: true, AllowController: true, AllowControllerChord: true, IsOutputSide: false);
 
         row.Upper.comboSpecial = new ComboBox
         {
@@ -253,7 +251,7 @@ public partial class Form1 : Form
         row.Lower.txtKey.LostFocus += KeyText_LostFocus;
         row.Lower.txtKey.ContextMenuStrip = new ContextMenuStrip();
         row.Lower.txtKey.ContextMenuStrip.Opening += (_, e) => { e.Cancel = true; };
-        row.Lower.txtKey.Tag = new KeyCaptureMeta(WithMods: true, WithScanCode: true, NoneOption: true, MouseScanCode: true);
+        row.Lower.txtKey.Tag = new KeyCaptureMeta(AllowChord: true, AllowController: true, AllowControllerChord: true, IsOutputSide: true);
 
         row.Lower.comboSpecial = new ComboBox
         {
@@ -581,9 +579,9 @@ public partial class Form1 : Form
 
             if (dr == DialogResult.Yes)
             {
-                // Restored data is applied without marking dirty, and a fresh autosave is
+                // Restored data is applied as unsaved (dirty), and a fresh autosave is
                 // scheduled right away so the restored state stays on disk until a real save.
-                ApplyLoadedRootConfig(pkg.Root, markDirty: false);
+                ApplyLoadedRootConfig(pkg.Root, markAsSaved: false);
                 ScheduleAutoSave();
             }
             else

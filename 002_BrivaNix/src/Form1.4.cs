@@ -13,7 +13,6 @@ using System.Windows.Forms;
 using BrivaNix.AppSettings;
 using BrivaNix.Controllers;
 using NAudio.Wave;
-using BrivaNix.Keyboard;
 
 namespace BrivaNix
 {

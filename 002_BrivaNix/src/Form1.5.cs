@@ -4,7 +4,6 @@ using System.Threading;
 using System.Windows.Forms;
 using BrivaNix.Controllers;
 using BrivaNix.Localization;
-using BrivaNix.Properties;
 
 namespace BrivaNix
 {
@@ -584,7 +583,7 @@ namespace BrivaNix
             // Exact-set controller mapping goes through the unified exact-set path.
             // Execution and suppression both use the filtered business input.
             StopControllerMappingsNotMatchingCurrentPressed();
-            HandleControllerInput(effectiveBinding, isDown: true);
+            HandleControllerInput(effectiveBinding, allowSingle: true);
             if (!RefreshControllerDebugMappingFromCurrentPressed()) {
                 ClearControllerDebugMappingDisplay();
             }
@@ -864,8 +863,8 @@ namespace BrivaNix
         /// starting. An empty id is always stopped.
         /// </summary>
         private void StopControllerMappingsNotMatchingCurrentPressed(string exceptInputId = null) {
-            var fullPressedSet = BuildRuntimeInputPartSet(useFullSet: true);
-            var filteredPressedSet = BuildRuntimeInputPartSet(useFullSet: false);
+            var fullPressedSet = BuildRuntimeInputPartSet(includeLayerTriggers: true);
+            var filteredPressedSet = BuildRuntimeInputPartSet(includeLayerTriggers: false);
             var currentMode = GetExecutionMode();
 
             var shouldStop = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

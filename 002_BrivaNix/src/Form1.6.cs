@@ -86,7 +86,7 @@ namespace BrivaNix
 
             // Logical combo aliases are left out so that only physically pressed parts drive the
             // reactivation.
-            HashSet<string> parts = BuildRuntimeInputPartSet(includeLogicalComboAliases: false);
+            HashSet<string> parts = BuildRuntimeInputPartSet(includeLayerTriggers: false);
             if (parts.Count == 0)
             {
                 return false;
@@ -155,7 +155,7 @@ namespace BrivaNix
                 return false;
             }
 
-            HashSet<string> pressedControllers = BuildRuntimeInputPartSet(includeLogicalComboAliases: false);
+            HashSet<string> pressedControllers = BuildRuntimeInputPartSet(includeLayerTriggers: false);
             UiMode execMode = GetExecutionMode();
 
             // When no parts are pressed, the loop is skipped but the pure decorator fallback below
@@ -451,7 +451,7 @@ namespace BrivaNix
         private void UpdateDebugMappingForControllerResolvedInput(string rawInputId, UiMode execMode, int tabIndex, int rowIndex, MappingSetting output)
         {
             string outText = BuildMappingDisplayText(output);
-            UiPreviewMode usPreviewMode = GetUsPreviewMode(execMode);
+            HudSettingsForm.HudPreviewMode usPreviewMode = GetUsPreviewMode(execMode);
             string usKey = BuildUsDisplayKey(usPreviewMode, tabIndex, rowIndex);
             outText = ApplyUsDisplayName(execMode, tabIndex, rowIndex, outText); // US表示名
 
@@ -464,7 +464,7 @@ namespace BrivaNix
 
             // The raw id is split into its parts so the HUD text can take every part of the chord
             // into account.
-            string[] parts = SplitRuntimeInputIds(rawInputId);
+            string[] parts = SplitRuntimeInputIds(rawInputId).ToArray();
             string usHudText = ResolveUsRuntimeHudTextForMode(execMode, outText, parts, null, output);
             // Modes not listed here fall back to the Normal format string, but the label
             // assignment below has no fallback branch, so such a mode only updates the HUD.
@@ -495,7 +495,7 @@ namespace BrivaNix
             }
 
             TrySetUsRuntimeHudText(usHudText);
-            TryApplyUsRuntimeLabelAsset(usKey, usActive: true);
+            TryApplyUsRuntimeLabelAsset(usKey, playSound: true);
         }
 
 
@@ -506,7 +506,7 @@ namespace BrivaNix
         private void UpdateDebugMappingForControllerOtherModes(ControllerBinding binding, UiMode execMode, int tabIndex, int rowIndex, MappingSetting output)
         {
             string outText = BuildMappingDisplayText(output);
-            UiPreviewMode usPreviewMode = GetUsPreviewMode(execMode);
+            HudSettingsForm.HudPreviewMode usPreviewMode = GetUsPreviewMode(execMode);
             string usKey = BuildUsDisplayKey(usPreviewMode, tabIndex, rowIndex);
             outText = ApplyUsDisplayName(execMode, tabIndex, rowIndex, outText); // US表示名
 
@@ -540,7 +540,7 @@ namespace BrivaNix
             if (hudForm != null && !hudForm.IsDisposed)
             {
                 TrySetUsRuntimeHudText(usHudText);
-                TryApplyUsRuntimeLabelAsset(usKey, usActive: true);
+                TryApplyUsRuntimeLabelAsset(usKey, playSound: true);
             }
         }
 
@@ -670,11 +670,11 @@ namespace BrivaNix
                         }
                         if (TryFindHsComboKeyFromPressed(UiMode.Hyper, joyPressed, out string joyKey))
                         {
-                            TryApplyUsRuntimeLabelAsset(joyKey, usActive: true);
+                            TryApplyUsRuntimeLabelAsset(joyKey, playSound: true);
                         }
                         else
                         {
-                            TryApplyUsRuntimeLabelAsset(null, usActive: false);
+                            TryApplyUsRuntimeLabelAsset(null, playSound: false);
                         }
                     }
                     catch
@@ -687,7 +687,7 @@ namespace BrivaNix
                 labelNormalMap.Text = Strings.NormalMapNone;
                 labelHyperMap.Text = string.Format(Strings.HyperMapFormat, inText, usHudText);
                 TrySetUsRuntimeHudText(usHudText);
-                TryApplyUsRuntimeLabelAsset(BuildUsDisplayKey(GetUsPreviewMode(UiMode.Hyper), tabIndex, rowIndex), usActive: true);
+                TryApplyUsRuntimeLabelAsset(BuildUsDisplayKey(GetUsPreviewMode(UiMode.Hyper), tabIndex, rowIndex), playSound: true);
             }
             else
             {
@@ -736,11 +736,11 @@ namespace BrivaNix
                             }
                             if (TryFindHsComboKeyFromPressed(UiMode.Normal, joyPressed, out string joyKey))
                             {
-                                TryApplyUsRuntimeLabelAsset(joyKey, usActive: true);
+                                TryApplyUsRuntimeLabelAsset(joyKey, playSound: true);
                             }
                             else
                             {
-                                TryApplyUsRuntimeLabelAsset(null, usActive: false);
+                                TryApplyUsRuntimeLabelAsset(null, playSound: false);
                             }
                         }
                         catch
@@ -758,7 +758,7 @@ namespace BrivaNix
                 labelHyperMap.Text = Strings.HyperMapNone;
 
                 TrySetUsRuntimeHudText(normalUsHudText);
-                TryApplyUsRuntimeLabelAsset(BuildUsDisplayKey(GetUsPreviewMode(UiMode.Normal), tabIndex, rowIndex), usActive: true);
+                TryApplyUsRuntimeLabelAsset(BuildUsDisplayKey(GetUsPreviewMode(UiMode.Normal), tabIndex, rowIndex), playSound: true);
             }
         }
 

@@ -10,7 +10,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Runtime.InteropServices;
-using System.Runtime.Loader;
 using System.Windows.Forms;
 using BrivaNix.Controllers;
 using NAudio.Wave;
@@ -30,7 +29,7 @@ namespace BrivaNix
             name = string.Empty;
             // Only plain Normal-mode mappings count. The key is trimmed and compared
             // case-insensitively against the left, right and generic names of each modifier.
-            if (setting.Mode != Form1.MappingMode.Normal)
+            if (setting.Mode != Form1.KeyMode.KeyInput)
             {
                 return false;
             }
@@ -196,8 +195,8 @@ namespace BrivaNix
                 return false;
             }
 
-            var heldParts = BuildRuntimeInputPartSet(requireHeld: true);
-            var recentParts = BuildRuntimeInputPartSet(requireHeld: false);
+            var heldParts = BuildRuntimeInputPartSet(includeLayerTriggers: true);
+            var recentParts = BuildRuntimeInputPartSet(includeLayerTriggers: false);
 
             int bestLength = 0;
             var tabCount = GetTabCountForMode(mode);
@@ -231,7 +230,7 @@ namespace BrivaNix
                         continue;
                     }
 
-                    if (upper.Mode != MappingMode.Normal)
+                    if (upper.Mode != KeyMode.KeyInput)
                     {
                         continue;
                     }
@@ -322,8 +321,8 @@ namespace BrivaNix
                 return false;
             }
 
-            var heldParts = BuildRuntimeInputPartSet(requireHeld: true);
-            var recentParts = BuildRuntimeInputPartSet(requireHeld: false);
+            var heldParts = BuildRuntimeInputPartSet(includeLayerTriggers: true);
+            var recentParts = BuildRuntimeInputPartSet(includeLayerTriggers: false);
 
             int bestLength = 0;
             var tabCount = GetTabCountForMode(mode);
@@ -350,7 +349,7 @@ namespace BrivaNix
                     }
 
                     var upper = btn.Upper;
-                    if (upper.Mode != MappingMode.Normal)
+                    if (upper.Mode != KeyMode.KeyInput)
                     {
                         continue;
                     }
@@ -574,7 +573,7 @@ namespace BrivaNix
 
         private bool FindButtonIndexAcrossTabsController(bool forHyper, BrivaNix.Controllers.ControllerBinding binding, out int tabIndex, out int rowIndex)
         {
-            return FindButtonIndexAcrossTabsController(forHyper ? UiMode.Hyper : UiMode.Shift, binding, out tabIndex, out rowIndex);
+            return FindButtonIndexAcrossTabsController(forHyper ? UiMode.Hyper : UiMode.Normal, binding, out tabIndex, out rowIndex);
         }
 
         private bool IsControllerMatch(MappingSetting setting, BrivaNix.Controllers.ControllerBinding binding)
@@ -584,7 +583,7 @@ namespace BrivaNix
                 return false;
             }
 
-            if (setting.Mode != MappingMode.Normal)
+            if (setting.Mode != KeyMode.KeyInput)
             {
                 return false;
             }

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using BrivaNix.AppSettings;
-using BrivaNix.OutputFallback;
 
 namespace BrivaNix
 {
@@ -326,7 +325,7 @@ namespace BrivaNix
                     return false;
 
                 var effectiveMode = setting.Mode;
-                if (effectiveMode != InputMode.KEYBOARD)
+                if (effectiveMode != KeyMode.KeyInput)
                     return false;
 
                 if (setting.Shift || setting.Ctrl || setting.Alt || setting.Win)

@@ -9,8 +9,6 @@ using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using BrivaNix.AppSettings;
 using BrivaNix.Localization;
-using BrivaNix.Core;
-using BrivaNix.Shares;
 namespace BrivaNix
 {
     public partial class Form1 : Form

@@ -4,10 +4,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows.Forms;
-using BrivaNix.Models;
-using BrivaNix.Services;
-using BrivaNix.Services.VirtualControllers;
-using BrivaNix.UI.FormApplication;
 
 namespace BrivaNix {
     public partial class Form1 {
@@ -160,7 +156,7 @@ namespace BrivaNix {
                         for (int rowIndex = 0; rowIndex < limit; rowIndex++)
                         {
                             var setting = currentConfig[rowIndex]?.Upper;
-                            if (setting == null || setting.Mode != MappingMode.Key) continue;
+                            if (setting == null || setting.Mode != KeyMode.KeyInput) continue;
                             var keyParts = SplitChordParts(setting.KeyText ?? string.Empty);
                             if (keyParts.Length == 0) continue;
                             var normalized = NormalizeRuntimeInputParts(keyParts);
@@ -276,7 +272,7 @@ namespace BrivaNix {
                     for (int rowIndex = 0; rowIndex < currentConfig.Length; rowIndex++)
                     {
                         var setting = currentConfig[rowIndex]?.Upper;
-                        if (setting == null || setting.Mode != MappingMode.Key) continue;
+                        if (setting == null || setting.Mode != KeyMode.KeyInput) continue;
                         foreach (string part in SplitChordParts(setting.KeyText ?? string.Empty))
                         {
                             if (SystemSwitchTextMatchesCanonical(part, canonicalId)) return true;

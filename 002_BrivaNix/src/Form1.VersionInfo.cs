@@ -850,7 +850,7 @@ namespace BrivaNix
                         setter();
                         changed = true;
 
-                        bool show = target.TouchpadShowToast;
+                        bool show = target.CameraModeShowToast;
                         // The toast text is built after the setter runs, so it reflects the new
                         // value rather than the old one.
                         string text = makeText();
@@ -866,41 +866,41 @@ namespace BrivaNix
                         target.DisableTouchpadMouseShortcut,
                         () =>
                         {
-                            target.TouchpadDisableMouse = !target.TouchpadDisableMouse;
+                            target.DisableTouchpadMouse = !target.DisableTouchpadMouse;
                         },
-                        () => target.TouchpadDisableMouse ? Strings.TouchpadDisableMouseToast1 : Strings.TouchpadDisableMouseToast2);
+                        () => target.DisableTouchpadMouse ? Strings.TouchpadMouseDisableToastOn : Strings.TouchpadMouseDisableToastOff);
 
                     // Lock Y (vertical)
                     TryToggle(
                         "TouchpadLockVertical",
                         target.TouchpadLockVerticalShortcut,
-                        () => { target.TouchpadLockY = !target.TouchpadLockY; },
-                        () => target.TouchpadLockY ? Strings.TouchpadLockVerticalToast1 : Strings.TouchpadLockVerticalToast2);
+                        () => { target.TouchpadLockVerticalEnabled = !target.TouchpadLockVerticalEnabled; },
+                        () => target.TouchpadLockVerticalEnabled ? Strings.TouchpadVerticalLockToastOn : Strings.TouchpadVerticalLockToastOff);
 
                     // Lock X (horizontal)
                     TryToggle(
                         "TouchpadLockHorizontal",
                         target.TouchpadLockHorizontalShortcut,
-                        () => { target.TouchpadLockX = !target.TouchpadLockX; },
-                        () => target.TouchpadLockX ? Strings.TouchpadLockHorizontalToast1 : Strings.TouchpadLockHorizontalToast2);
+                        () => { target.TouchpadLockHorizontalEnabled = !target.TouchpadLockHorizontalEnabled; },
+                        () => target.TouchpadLockHorizontalEnabled ? Strings.TouchpadHorizontalLockToastOn : Strings.TouchpadHorizontalLockToastOff);
 
                     // Speed presets
                     TryToggle(
                         "TouchpadSpeed1",
                         target.TouchpadSpeed1Shortcut,
-                        () => { target.TouchpadSpeedScale = target.TouchpadSpeed1Value; },
+                        () => { target.TouchpadSpeedSelectedSlot = 1; },
                         () => Strings.TouchpadSpeedToast1);
 
                     TryToggle(
                         "TouchpadSpeed2",
                         target.TouchpadSpeed2Shortcut,
-                        () => { target.TouchpadSpeedScale = target.TouchpadSpeed2Value; },
+                        () => { target.TouchpadSpeedSelectedSlot = 2; },
                         () => Strings.TouchpadSpeedToast2);
 
                     TryToggle(
                         "TouchpadSpeed3",
                         target.TouchpadSpeed3Shortcut,
-                        () => { target.TouchpadSpeedScale = target.TouchpadSpeed3Value; },
+                        () => { target.TouchpadSpeedSelectedSlot = 3; },
                         () => Strings.TouchpadSpeedToast3);
 
                     // Persist the change to the target entry.

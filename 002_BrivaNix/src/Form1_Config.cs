@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Windows.Forms;
 using System.Windows.Forms.VisualStyles;
 using NAudio.CoreAudioApi;
-using System.Runtime.Loader;
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json.Serialization;
@@ -328,9 +327,9 @@ namespace BrivaNix
                             continue;
 
                         var upper = cfg.Upper;
-                        // Only upper (input) sides whose own mode is Normal are compared; lower
+                        // Only upper (input) sides whose own mode is KeyInput are compared; lower
                         // (output) sides are never checked here.
-                        if (upper != null && upper.Mode == UiMode.Normal)
+                        if (upper != null && upper.Mode == KeyMode.KeyInput)
                         {
                             string key = (upper.KeyText ?? string.Empty).Trim();
                             if (string.Equals(key, inputText.Trim(), StringComparison.OrdinalIgnoreCase))
@@ -381,7 +380,7 @@ namespace BrivaNix
                             continue;
 
                         var upper = cfg.Upper;
-                        if (upper != null && upper.Mode == UiMode.Normal)
+                        if (upper != null && upper.Mode == KeyMode.KeyInput)
                         {
                             string key = (upper.KeyText ?? string.Empty).Trim();
                             if (string.Equals(key, trimmed, StringComparison.OrdinalIgnoreCase))

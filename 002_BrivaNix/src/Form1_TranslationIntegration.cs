@@ -517,7 +517,7 @@ public partial class Form1
         }
 
         UiMode mode = GetExecutionMode();
-        if (!TryFindBestControllerMapping(mode, binding, includeDisabled: true, out int tabIdx, out int slot, out _, out _))
+        if (!TryFindBestControllerMapping(mode, binding, allowSingle: true, out int tabIdx, out int slot, out _, out _))
         {
             return false;
         }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using System.Runtime.Loader;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -38,11 +37,11 @@ internal static class Program
             // NAudio assemblies that default probing cannot find are loaded from the Audio
             // subfolder. Any other name, or a missing file, returns null so normal resolution
             // failure applies.
-            AssemblyLoadContext.Default.Resolving += (AssemblyLoadContext _, AssemblyName assemblyName) =>
+            AppDomain.CurrentDomain.AssemblyResolve += (object _, ResolveEventArgs e) =>
             {
                 try
                 {
-                    string name = assemblyName?.Name;
+                    string name = new AssemblyName(e.Name).Name;
                     if (string.IsNullOrWhiteSpace(name))
                         return null;
                     if (!name.StartsWith("NAudio", StringComparison.OrdinalIgnoreCase))
@@ -50,7 +49,7 @@ internal static class Program
                     string path = Path.Combine(AppContext.BaseDirectory, "Audio", name + ".dll");
                     if (!File.Exists(path))
                         return null;
-                    return AssemblyLoadContext.Default.LoadFromAssemblyPath(path);
+                    return Assembly.LoadFrom(path);
                 }
                 catch
                 {

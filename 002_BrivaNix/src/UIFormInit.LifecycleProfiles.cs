@@ -200,7 +200,7 @@ namespace BrivaNix
                 }
 
                 // 用途が競合するトリガ割り当てを読込時にも検証する
-                ValidateTriggerKeyUniqueness(showMessage: true, persistCleanup: false);
+                ValidateTriggerKeyUniqueness(silent: false, changedIsHyper: false);
 
                 UpdateHyperPhysicalUiVisibility();
 
@@ -309,7 +309,7 @@ namespace BrivaNix
             catch { }
         }
 
-        private void CopyConfigArray(ButtonConfig[] src, ButtonConfig[] dst)
+        private static void CopyConfigArray(ButtonConfig[] src, ButtonConfig[] dst)
         {
             // Only the overlapping length is copied; entries of dst beyond src keep their values.
             // A null source entry becomes a new empty config rather than staying null.
@@ -330,7 +330,7 @@ namespace BrivaNix
             }
         }
 
-        private MappingSetting CloneMapping(MappingSetting src)
+        private static MappingSetting CloneMapping(MappingSetting src)
         {
             return new MappingSetting
             {
