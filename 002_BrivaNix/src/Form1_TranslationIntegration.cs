@@ -539,7 +539,7 @@ public partial class Form1
         }
 
         UiMode mode = GetExecutionMode();
-        if (!TryFindBestSystemInputSwitchMapping(mode, canonicalId, includeDisabled: true, out int tabIdx, out int slot, out _, out _))
+        if (!TryFindBestSystemInputSwitchMapping(mode, canonicalId, allowSingle: true, out int tabIdx, out int slot, out _, out _))
         {
             return false;
         }
