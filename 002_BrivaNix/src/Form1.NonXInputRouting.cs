@@ -47,7 +47,7 @@ public partial class Form1
                 DiagLogAnalogBlocked("WinMM", deviceKey, stableId);
                 return;
             }
-            SendNonXInputStateToVirtual(settings, deviceKey, (uint)slot, st);
+            SendPhysicalStateToVirtual(settings, CanonicalizePhysicalControllerDeviceKey(deviceKey), (uint)slot, st);
         }
         catch
         {
@@ -81,7 +81,7 @@ public partial class Form1
             if (settings == null || !settings.EnableVirtualX360Output || VirtualOutputSuspend.IsSuspended) return;
             int slot = ResolveNonXInputVirtualSlot(settings, deviceKey, NormalizePhysicalDeviceKeyForSlotFiltering(deviceKey));
             if (slot >= 0)
-                SendNonXInputStateToVirtual(settings, deviceKey, (uint)slot, st);
+                SendPhysicalStateToVirtual(settings, CanonicalizePhysicalControllerDeviceKey(deviceKey), (uint)slot, st);
         }
         catch
         {
@@ -103,10 +103,10 @@ public partial class Form1
         return NonXInputVirtualRouter.ResolveSlotIndex(_virtualSlotsCache, settings.VirtualOutputType, stableId);
     }
 
-    private void SendNonXInputStateToVirtual(MainSettings settings, string deviceKey, uint slot, XInputNative.XInputState st)
+    private void SendPhysicalStateToVirtual(MainSettings settings, string filterKey, uint slot, XInputNative.XInputState st)
     {
         Interlocked.Exchange(ref _diagLastPhysicalInputTicksUtc, DateTime.UtcNow.Ticks);
-        var outSt = ApplyVirtualOutputFilters(CanonicalizePhysicalControllerDeviceKey(deviceKey), st, settings, GetPassthroughKillCache(), IsPassthroughEnabledForMode(GetExecutionMode()));
+        var outSt = ApplyVirtualOutputFilters(filterKey, st, settings, GetPassthroughKillCache(), IsPassthroughEnabledForMode(GetExecutionMode()));
         RememberPadMacroVirtualBaseState(slot, outSt);
         ApplyPadOutputOverlay(ref outSt);
         DiagLogAnalogOut(slot, outSt);
