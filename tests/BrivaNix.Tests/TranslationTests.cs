@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -65,6 +66,38 @@ public sealed class TranslationTests : IDisposable
         Assert.Equal("こんにちは 世界", installed);
         Assert.True(ChromeConfirmedReadyPairStore.IsConfirmedReady("en", "ja"));
         Assert.Equal(Strings.TranslationModelDownloadRequired + Environment.NewLine + "en → de", missing);
+    }
+
+    [Fact]
+    public void SettingsDialogTestBoxTranslatesThroughTheHost()
+    {
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        var main = new Form1();
+        string shown = null;
+        try
+        {
+            var settings = (MainSettings)typeof(Form1).GetField("mainSettings", Private).GetValue(main);
+            settings.Translation.DefaultTargetLanguage = "ja";
+            settings.Translation.LastTargetLanguage = "";
+            OnUiThread(async () =>
+            {
+                using var dialog = new TranslationSettingsForm(main, settings, main.GetTranslationRuntime(), () => { });
+                dialog.Show();
+                ((TextBox)typeof(TranslationSettingsForm).GetField("_txtTest", Private).GetValue(dialog)).Text = "Hello world";
+                dialog.Controls.OfType<GroupBox>().SelectMany(g => g.Controls.OfType<Button>())
+                    .First(b => b.Text == Strings.TranslationTestGroup).PerformClick();
+                for (int i = 0; i < 400 && Window()?.DisplayedText is null or "…"; i++)
+                    await Task.Delay(25);
+                shown = Window()?.DisplayedText;
+            });
+        }
+        finally
+        {
+            typeof(Form1).GetMethod("Form1_FormClosed", Private).Invoke(main, new object[] { null, null });
+            main.Dispose();
+        }
+
+        Assert.Equal("こんにちは 世界", shown);
     }
 
     [Fact]
