@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using BrivaNix.AppSettings;
+using static BrivaNix.DarkDialogControls;
 
 namespace BrivaNix;
 
@@ -100,20 +101,6 @@ internal sealed class AudioOutputSettingsForm : Form
         FormClosed += (_, __) => HudAudioEngine.StopByKey(TestBusyKey);
     }
 
-    private static Button MakeButton(string text, Point location, Size size)
-    {
-        var b = new Button
-        {
-            Text = text,
-            Location = location,
-            Size = size,
-            FlatStyle = FlatStyle.Flat,
-            BackColor = Color.FromArgb(45, 45, 45),
-            ForeColor = Color.Gainsboro
-        };
-        b.FlatAppearance.BorderColor = Color.DimGray;
-        return b;
-    }
 
     private string SelectedBackend()
     {

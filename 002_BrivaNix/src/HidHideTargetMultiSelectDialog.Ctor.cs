@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using BrivaNix.AppSettings;
+using static BrivaNix.DarkDialogControls;
 using BrivaNix.Controllers;
 
 namespace BrivaNix
@@ -282,20 +283,6 @@ namespace BrivaNix
             };
         }
 
-        private Button MakeButton(string text, Point location, Size size)
-        {
-            var b = new Button
-            {
-                Text = text,
-                Location = location,
-                Size = size,
-                FlatStyle = FlatStyle.Flat,
-                BackColor = Color.FromArgb(45, 45, 45),
-                ForeColor = Color.Gainsboro
-            };
-            b.FlatAppearance.BorderColor = Color.DimGray;
-            return b;
-        }
 
         private static CheckBox MakeCheck(string text, Point location, int width)
         {

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using BrivaNix.AppSettings;
+using static BrivaNix.DarkDialogControls;
 
 namespace BrivaNix;
 
@@ -215,20 +216,6 @@ internal sealed class MainUiThemeDesignerForm : Form
         };
     }
 
-    private static Button MakeButton(string text, Point location, Size size)
-    {
-        var b = new Button
-        {
-            Text = text,
-            Location = location,
-            Size = size,
-            FlatStyle = FlatStyle.Flat,
-            BackColor = Color.FromArgb(45, 45, 45),
-            ForeColor = Color.Gainsboro
-        };
-        b.FlatAppearance.BorderColor = Color.DimGray;
-        return b;
-    }
 
     private void AddColor(string label, Func<MainSettings, int> get, Action<MainSettings, int> set)
     {

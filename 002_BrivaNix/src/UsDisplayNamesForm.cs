@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using BrivaNix.AppSettings;
+using static BrivaNix.DarkDialogControls;
 
 namespace BrivaNix;
 
@@ -175,20 +176,6 @@ internal sealed class UsDisplayNamesForm : Form
 
     private bool IsDirty => UsDisplayNamesSettingsManager.BuildSignature(_data) != _savedSignature;
 
-    private static Button MakeButton(string text, Point location, Size size)
-    {
-        var b = new Button
-        {
-            Text = text,
-            Location = location,
-            Size = size,
-            FlatStyle = FlatStyle.Flat,
-            BackColor = Color.FromArgb(45, 45, 45),
-            ForeColor = Color.Gainsboro
-        };
-        b.FlatAppearance.BorderColor = Color.DimGray;
-        return b;
-    }
 
     private static string ModeName(HudSettingsForm.HudPreviewMode mode)
     {
