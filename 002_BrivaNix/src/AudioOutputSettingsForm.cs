@@ -24,17 +24,7 @@ internal sealed class AudioOutputSettingsForm : Form
     {
         _settings = settings ?? new MainSettings();
 
-        Text = Strings.AudioOutputSettingsTitle;
-        Font = new Font("Segoe UI", 10f);
-        BackColor = Color.Black;
-        ForeColor = Color.Gainsboro;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false;
-        MinimizeBox = false;
-        ShowInTaskbar = false;
-        ShowIcon = false;
-        StartPosition = FormStartPosition.CenterParent;
-        ClientSize = new Size(520, 250);
+        ApplyDialogStyle(this, Strings.AudioOutputSettingsTitle, 10f, new Size(520, 250));
 
         var lblHint = new Label { Location = new Point(16, 12), Size = new Size(488, 40), Text = Strings.AudioOutputHint, ForeColor = Color.Silver };
 

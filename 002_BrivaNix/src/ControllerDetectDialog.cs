@@ -45,17 +45,7 @@ internal sealed class ControllerDetectDialog : Form
         _getConnected = getConnected ?? (() => Array.Empty<ControllerDeviceOption>());
         _hidOnly = hidOnly;
 
-        Text = Strings.SettingsControllerDetectTitle + " (" + (string.IsNullOrWhiteSpace(outputType) ? "DS4" : outputType.Trim()) + ")";
-        Font = new Font("Segoe UI", 9.5f);
-        BackColor = Color.Black;
-        ForeColor = Color.Gainsboro;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false;
-        MinimizeBox = false;
-        ShowInTaskbar = false;
-        ShowIcon = false;
-        StartPosition = FormStartPosition.CenterParent;
-        ClientSize = new Size(600, 420);
+        ApplyDialogStyle(this, Strings.SettingsControllerDetectTitle + " (" + (string.IsNullOrWhiteSpace(outputType) ? "DS4" : outputType.Trim()) + ")", 9.5f, new Size(600, 420));
 
         _lblHint = new Label { Location = new Point(12, 10), Size = new Size(576, 60), Text = Strings.SettingsControllerDetectSelectHint, ForeColor = Color.Silver };
 

@@ -4,10 +4,25 @@ using System.Windows.Forms;
 namespace BrivaNix;
 
 /// <summary>
-/// The flat dark button of the settings dialogs.
+/// The dark fixed-size dialog frame and flat button of the settings dialogs.
 /// </summary>
 internal static class DarkDialogControls
 {
+    internal static void ApplyDialogStyle(Form form, string text, float fontSize, Size clientSize)
+    {
+        form.Text = text;
+        form.Font = new Font("Segoe UI", fontSize);
+        form.BackColor = Color.Black;
+        form.ForeColor = Color.Gainsboro;
+        form.FormBorderStyle = FormBorderStyle.FixedDialog;
+        form.MaximizeBox = false;
+        form.MinimizeBox = false;
+        form.ShowInTaskbar = false;
+        form.ShowIcon = false;
+        form.StartPosition = FormStartPosition.CenterParent;
+        form.ClientSize = clientSize;
+    }
+
     internal static Button MakeButton(string text, Point location, Size size)
     {
         var b = new Button

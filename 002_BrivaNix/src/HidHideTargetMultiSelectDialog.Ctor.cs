@@ -83,17 +83,7 @@ namespace BrivaNix
             }
             _cloakDesiredOn = workingSettings?.EnableHidHide ?? false;
 
-            Text = _outputType == "X360" ? Strings.HidHideTitleX360 : Strings.HidHideTitleDS4;
-            Font = new Font("Segoe UI", 9f);
-            BackColor = Color.Black;
-            ForeColor = Color.Gainsboro;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            ShowInTaskbar = false;
-            ShowIcon = false;
-            StartPosition = FormStartPosition.CenterParent;
-            ClientSize = new Size(820, 492);
+            ApplyDialogStyle(this, _outputType == "X360" ? Strings.HidHideTitleX360 : Strings.HidHideTitleDS4, 9f, new Size(820, 492));
 
             _toolTip = new ToolTip { AutoPopDelay = 20000, InitialDelay = 450, ReshowDelay = 200, ShowAlways = true };
 

@@ -47,17 +47,7 @@ internal sealed class MainUiThemeDesignerForm : Form
         CopyTheme(_settings, _original);
         CopyTheme(_settings, _working);
 
-        Text = Strings.MainUiThemeDesignerTitle;
-        Font = new Font("Segoe UI", 9.5f);
-        BackColor = Color.Black;
-        ForeColor = Color.Gainsboro;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false;
-        MinimizeBox = false;
-        ShowInTaskbar = false;
-        ShowIcon = false;
-        StartPosition = FormStartPosition.CenterParent;
-        ClientSize = new Size(700, 560);
+        ApplyDialogStyle(this, Strings.MainUiThemeDesignerTitle, 9.5f, new Size(700, 560));
 
         var lblMode = new Label { Location = new Point(12, 14), Size = new Size(110, 22), Text = Strings.MainUiThemeModeLabel };
         _comboMode = MakeCombo(new Point(126, 10), 180);
