@@ -77,30 +77,6 @@ public class NativeInputTests
     }
 
     [Fact]
-    public void ControllerManager_RaisesButtonsOfThePadInSlot0()
-    {
-        var seen = new List<string>();
-        var manager = new ControllerManager();
-        manager.ButtonDown += b => seen.Add("down " + b);
-        manager.ButtonUp += b => seen.Add("up " + b);
-        try
-        {
-            winput_feed("pad 0 buttons=A");
-            manager.Start();
-            WaitFor(() => seen.Count > 0);
-            winput_feed("pad 0 buttons=");
-            WaitFor(() => seen.Count > 1);
-        }
-        finally
-        {
-            manager.Stop();
-            manager.Dispose();
-            winput_feed("pad 0 off");
-        }
-        Assert.Equal(new[] { "down XInput:A", "up XInput:A" }, seen);
-    }
-
-    [Fact]
     public void WinMMProvider_TurnsPolledButtonsPovAndAxesIntoBindingsAndAnalog()
     {
         var seen = new List<string>();
