@@ -76,11 +76,11 @@ public class MappingJobTests : IDisposable
         var settings = Field<MainSettings>("mainSettings");
         settings.BlockUnassignedInputsInLayers = true;
         Assert.Equal(1, winput_feed("down B"));
-        winput_feed("up B");
+        Assert.Equal(1, winput_feed("up B"));   // the up of a swallowed down is swallowed too
         settings.BlockUnassignedInputsInLayers = false;
         settings.PassthroughUnassignedInHyper = true;
         Assert.Equal(0, winput_feed("down B"));
-        winput_feed("up B");
+        Assert.Equal(0, winput_feed("up B"));
         Assert.Equal("", Output());
         winput_feed("up F14");
     }
