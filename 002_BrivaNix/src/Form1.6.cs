@@ -448,7 +448,7 @@ namespace BrivaNix
         /// Shows a possibly multi-part input id in the label for its own mode and clears the other
         /// layer labels. It also sets the HUD text and the label asset for the matched row.
         /// </summary>
-        private void UpdateDebugMappingForControllerResolvedInput(string rawInputId, UiMode execMode, int tabIndex, int rowIndex, MappingSetting output)
+        private void UpdateDebugMappingForControllerResolvedInput(string rawInputId, UiMode execMode, int tabIndex, int rowIndex, MappingSetting output, IEnumerable<Keys>? consumedKeys = null)
         {
             string outText = BuildMappingDisplayText(output);
             HudSettingsForm.HudPreviewMode usPreviewMode = GetUsPreviewMode(execMode);
@@ -465,7 +465,7 @@ namespace BrivaNix
             // The raw id is split into its parts so the HUD text can take every part of the chord
             // into account.
             string[] parts = SplitRuntimeInputIds(rawInputId).ToArray();
-            string usHudText = ResolveUsRuntimeHudTextForMode(execMode, outText, parts, null, output);
+            string usHudText = ResolveUsRuntimeHudTextForMode(execMode, outText, parts, consumedKeys, output);
             // Modes not listed here fall back to the Normal format string, but the label
             // assignment below has no fallback branch, so such a mode only updates the HUD.
             string debugText = execMode switch

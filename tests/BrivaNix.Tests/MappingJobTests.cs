@@ -85,6 +85,31 @@ public class MappingJobTests : IDisposable
         winput_feed("up F14");
     }
 
+    [Fact]
+    public void KeyBoxes_CaptureFromTheKeyboard_AndTheRowMapsTheKey()
+    {
+        var row = Field<Form1.ButtonRow[]>("topRows")[0];
+        void Capture(Form1.MappingControls side, string key)
+        {
+            side.rKey.PerformClick();
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(side.txtKey, new object[] { EventArgs.Empty });
+            Assert.Equal(1, winput_feed("down " + key));
+            winput_feed("up " + key);
+        }
+        // An IME key is captured as its SYS: id on the down; the next click on a box starts a new capture.
+        Capture(row.Upper, "IMEConvert");
+        Assert.Equal("SYS:IME_CONVERT", row.Upper.txtKey.Text);
+        Capture(row.Upper, "A");
+        Capture(row.Lower, "K");
+        Assert.Equal("A", row.Upper.txtKey.Text);
+        Assert.Equal("K", row.Lower.txtKey.Text);
+        Output();
+        Assert.Equal(1, winput_feed("down A"));
+        Assert.Equal(string.Format(Strings.NormalMapFormat, "A", "K"), Field<Label>("labelNormalMap").Text);
+        Assert.Equal(1, winput_feed("up A"));
+        Assert.Equal("down K\nup K\n", Output());
+    }
+
     // Timers and pad polling need the message loop; returns what was sent meanwhile.
     private static string Pump(int ms, Func<string, bool> done = null)
     {
