@@ -340,6 +340,13 @@ namespace BrivaNix
                 } catch {
                 }
             }
+            // A joystick's button names its own device for press-to-detect; an XInput pad's is
+            // named where its state is read (ControllerManager_RawStateUpdated).
+            if (binding.Device.Equals("WinMM", StringComparison.OrdinalIgnoreCase) &&
+                TryGetWinMMJoyId(binding.Code, out var pressedJoyId) && winMMJoystickProvider != null) {
+                _diagLastPhysicalDeviceKey = winMMJoystickProvider.GetStableDeviceKey((uint)(pressedJoyId - 1));
+                Interlocked.Exchange(ref _diagLastPhysicalInputTicksUtc, DateTime.UtcNow.Ticks);
+            }
             if (binding.Device.Equals("XInput", StringComparison.OrdinalIgnoreCase)) {
                 _lastXInputControllerBindingText = bindingText;
                 try {

@@ -47,7 +47,7 @@ public partial class Form1
                 DiagLogAnalogBlocked("WinMM", deviceKey, stableId);
                 return;
             }
-            SendPhysicalStateToVirtual(settings, CanonicalizePhysicalControllerDeviceKey(deviceKey), (uint)slot, st);
+            SendPhysicalStateToVirtual(settings, stableId, (uint)slot, st);
         }
         catch
         {
@@ -79,9 +79,10 @@ public partial class Form1
 
             var settings = mainSettings;
             if (settings == null || !settings.EnableVirtualX360Output || VirtualOutputSuspend.IsSuspended) return;
-            int slot = ResolveNonXInputVirtualSlot(settings, deviceKey, NormalizePhysicalDeviceKeyForSlotFiltering(deviceKey));
+            var stableId = NormalizePhysicalDeviceKeyForSlotFiltering(deviceKey);
+            int slot = ResolveNonXInputVirtualSlot(settings, deviceKey, stableId);
             if (slot >= 0)
-                SendPhysicalStateToVirtual(settings, CanonicalizePhysicalControllerDeviceKey(deviceKey), (uint)slot, st);
+                SendPhysicalStateToVirtual(settings, stableId, (uint)slot, st);
         }
         catch
         {
@@ -101,6 +102,26 @@ public partial class Form1
 
         try { _virtualSlotsCache = MainSettingsManager.GetVirtualSlotsWorking(); } catch { }
         return NonXInputVirtualRouter.ResolveSlotIndex(_virtualSlotsCache, settings.VirtualOutputType, stableId);
+    }
+
+    /// <summary>
+    /// The virtual slot (0..3) a physical XInput pad feeds, or -1: the first enabled slot (by
+    /// SlotId) of the selected output type whose device is a physical XInput pad. XInput does not
+    /// say which device a pad is, so its settings key is that slot's VID/PID, the key the target
+    /// dialog stores its options under.
+    /// </summary>
+    private int ResolveXInputVirtualSlot(MainSettings settings, out string settingsKey)
+    {
+        try { _virtualSlotsCache = MainSettingsManager.GetVirtualSlotsWorking(); } catch { }
+        string type = X360ModeIsolation.IsX360(settings.VirtualOutputType) ? "X360" : "DS4";
+        var slot = (_virtualSlotsCache?.Slots ?? new List<MainSettingsManager.VirtualSlot>())
+            .Where(s => s != null && s.IsEnabled && s.SlotId >= 1 && s.SlotId <= 4
+                && string.Equals((s.OutputType ?? "DS4").Trim(), type, StringComparison.OrdinalIgnoreCase)
+                && X360PhysicalRoutingPolicy.LooksLikePhysicalXInputSlot(s))
+            .OrderBy(s => s.SlotId)
+            .FirstOrDefault();
+        settingsKey = (slot?.DeviceVidPid ?? string.Empty).Trim();
+        return slot == null ? -1 : slot.SlotId - 1;
     }
 
     private void SendPhysicalStateToVirtual(MainSettings settings, string filterKey, uint slot, XInputNative.XInputState st)
