@@ -124,10 +124,11 @@ public class MappingJobTests : IDisposable
     [Fact]
     public void Ds4VirtualOutput_ReceivesThePhysicalPadState()
     {
-        // As the settings dialog applies it: virtual slot 1 enabled, output on, type DS4.
+        // As the settings dialog applies it: virtual slot 1 enabled for an Xbox pad (an XInput pad
+        // has no VID/PID here to choose it by), output on, type DS4.
         MainSettingsManager.SetVirtualSlotsWorking(new MainSettingsManager.VirtualSlotsSettings
         {
-            Slots = { new MainSettingsManager.VirtualSlot { SlotId = 1, IsEnabled = true } },
+            Slots = { new MainSettingsManager.VirtualSlot { SlotId = 1, IsEnabled = true, DeviceVidPid = "VID045E_PID02FF" } },
         });
         var settings = Field<MainSettings>("mainSettings");
         settings.EnableVirtualX360Output = true;

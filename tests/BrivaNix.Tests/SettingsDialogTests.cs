@@ -13,7 +13,7 @@ public class SettingsDialogTests
     [DllImport("libwinput.so")] private static extern int winput_feed(string line);
 
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-    private static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, Private).GetValue(o);
+    internal static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, Private).GetValue(o);
     private static object Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, Private).Invoke(o, args);
 
     private static void Click(Control c) => Call(c, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 2, 2, 0));
@@ -27,7 +27,7 @@ public class SettingsDialogTests
 
     // Runs act on the first shown form that pick accepts (on each, if repeat), from within the
     // modal loop that shows it.
-    private static Timer When(Func<Form, bool> pick, Action<Form> act, List<Exception> errors, bool repeat = false)
+    internal static Timer When(Func<Form, bool> pick, Action<Form> act, List<Exception> errors, bool repeat = false)
     {
         var timer = new Timer { Interval = 20 };
         timer.Tick += (_, __) =>
@@ -44,7 +44,7 @@ public class SettingsDialogTests
 
     // The main window as Program.Main creates it; its Settings button opens the dialog, which drive
     // works and closes. Closing the main window, its questions are answered Yes.
-    private static void WithSettings(Action<Form1, MainSettings, SettingsForm, List<Exception>> drive, Action<Form1, MainSettings> after = null)
+    internal static void WithSettings(Action<Form1, MainSettings, SettingsForm, List<Exception>> drive, Action<Form1, MainSettings> after = null)
     {
         var errors = new List<Exception>();
         var main = new Form1();
