@@ -620,8 +620,6 @@ namespace BrivaNix
                 }
             }
 
-            ResetAllTabNamesForCurrentMode();
-
             isLoadingConfig = true;
             try
             {
@@ -631,6 +629,9 @@ namespace BrivaNix
             {
                 isLoadingConfig = false;
             }
+            // The titles are reset once the rows show the empty configs: the layout change saves
+            // the rows back into the config arrays.
+            ResetAllTabNamesForCurrentMode();
             MarkDirty();
             OnRowEdited();
             CommitPendingMainEditHistorySnapshot();

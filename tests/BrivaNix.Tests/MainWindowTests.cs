@@ -48,6 +48,24 @@ public sealed class MainWindowTests : IDisposable
     }
 
     [Fact]
+    public void ResetAllTabsEmptiesEveryRowOfTheEditedMode()
+    {
+        Run(f =>
+        {
+            foreach (string mode in new[] { "Hyper", "Normal" })
+            {
+                Click(f, "btnMode" + mode);
+                Row(f, index: 1, tab: 1).Lower.comboSpecial.SelectedIndex = 4;
+                Row(f).Lower.comboSpecial.SelectedIndex = 5;
+                Click(f, "btnClearAllTabs");
+                Assert.Equal(0, Row(f).Lower.comboSpecial.SelectedIndex);
+                Assert.Equal(0, Row(f, index: 1, tab: 1).Lower.comboSpecial.SelectedIndex);
+                Assert.Equal(0, Get<Form1.ButtonConfig[]>(f, mode.ToLowerInvariant() + "TopConfig")[0].Lower.SpecialIndex);
+            }
+        });
+    }
+
+    [Fact]
     public void SavedProfileIsLoadedBackAfterSwitchingAway()
     {
         Run(f =>
