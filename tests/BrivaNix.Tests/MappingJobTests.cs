@@ -64,10 +64,12 @@ public class MappingJobTests : IDisposable
     [Fact]
     public void HyperLayer_SendsMappedChordAndPassesOrBlocksUnmappedKeys()
     {
-        Field<ComboBox>("comboHyperKey").SelectedItem = "F14";
+        // A fresh install sets no translation shortcut, so F13 is free (a clash would show a message box).
+        Assert.Equal("", Field<MainSettings>("mainSettings").Translation.Shortcut);
+        Field<ComboBox>("comboHyperKey").SelectedItem = "F13";
         Map(Form1.UiMode.Hyper, 0, "A", "Left", ctrl: true);
 
-        Assert.Equal(1, winput_feed("down F14"));
+        Assert.Equal(1, winput_feed("down F13"));
         Assert.Equal(1, winput_feed("down A"));
         Assert.Equal("down LControlKey\ndown Left\n", Output());
         Assert.Equal(1, winput_feed("up A"));
@@ -82,7 +84,7 @@ public class MappingJobTests : IDisposable
         Assert.Equal(0, winput_feed("down B"));
         winput_feed("up B");
         Assert.Equal("", Output());
-        winput_feed("up F14");
+        winput_feed("up F13");
     }
 
     // Timers and pad polling need the message loop; returns what was sent meanwhile.

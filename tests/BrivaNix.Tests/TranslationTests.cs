@@ -105,7 +105,7 @@ public sealed class TranslationTests : IDisposable
     {
         var odd = new TranslationSettings { Shortcut = "A", BackgroundOpacityPercent = 0, WrapCharacters = 9999 };
         odd.Normalize();
-        Assert.Equal(("F13", 10, 200), (odd.Shortcut, odd.BackgroundOpacityPercent, odd.WrapCharacters));
+        Assert.Equal(("", 10, 200), (odd.Shortcut, odd.BackgroundOpacityPercent, odd.WrapCharacters));
     }
 
     private static TranslationResultWindow Window() => Application.OpenForms.OfType<TranslationResultWindow>().SingleOrDefault();

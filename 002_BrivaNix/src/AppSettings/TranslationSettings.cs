@@ -6,12 +6,12 @@ namespace BrivaNix.AppSettings
 {
     /// <summary>
     /// Translation shortcut and result-window options, saved inside MainSettings.
-    /// Shortcut is the logical key (F13-F24) that triggers a translation; PhysicalTrigger is an
+    /// Shortcut is the logical key (F13-F24, blank when unset) that triggers a translation; PhysicalTrigger is an
     /// optional captured chord. WindowX/WindowY of int.MinValue mean "no saved position".
     /// </summary>
     internal sealed class TranslationSettings
     {
-        public const string DefaultShortcutKey = "F13";
+        public const string DefaultShortcutKey = "";
 
         public bool Enabled { get; set; }
         public string Shortcut { get; set; } = DefaultShortcutKey;
@@ -54,7 +54,7 @@ namespace BrivaNix.AppSettings
         }
 
         /// <summary>
-        /// Puts every value back in range: the shortcut must be one of F13-F24, opacities 10-100,
+        /// Puts every value back in range: the shortcut one of F13-F24 or blank, opacities 10-100,
         /// sizes within what the result window can show, and language tags trimmed and unique.
         /// </summary>
         public void Normalize()
