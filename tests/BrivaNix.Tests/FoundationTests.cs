@@ -60,10 +60,12 @@ public class FoundationTests
         {
             var first = new MainSettings { LanguageCode = "en-US" };
             first.Translation.Shortcut = "F20";
+            (first.DisableAccessibilityShortcuts, first.ShowAllPressedStatesOnHud, first.HideTurboStateOnHud) = (false, false, true);
             MainSettingsManager.Save(first);
             var loaded = MainSettingsManager.Load();
             Assert.Equal("en-US", loaded.LanguageCode);
             Assert.Equal("F20", loaded.Translation.Shortcut);
+            Assert.Equal((false, false, true), (loaded.DisableAccessibilityShortcuts, loaded.ShowAllPressedStatesOnHud, loaded.HideTurboStateOnHud));
 
             MainSettingsManager.Save(new MainSettings { LanguageCode = "fr-FR" });
             Assert.Equal("fr-FR", MainSettingsManager.Load().LanguageCode);

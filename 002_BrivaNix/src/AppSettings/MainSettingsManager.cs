@@ -19,6 +19,7 @@ namespace BrivaNix.AppSettings
 
             public TranslationSettings Translation { get; set; } = new();
 
+            public bool DisableAccessibilityShortcuts { get; set; } = true;
             public bool MinimizeToTray { get; set; } = true;
             public bool StartInTray { get; set; } = false;
             public string TrayRestoreShortcut { get; set; } = "";
@@ -61,6 +62,8 @@ namespace BrivaNix.AppSettings
 
             public bool KillMappedInputs { get; set; } = true;
             public bool EnableJapaneseImeConvertKeyReconversion { get; set; } = false;
+            public bool ShowAllPressedStatesOnHud { get; set; } = true;
+            public bool HideTurboStateOnHud { get; set; } = false;
             public bool BlockUnassignedInputsInLayers { get; set; } = true;
             public bool PassthroughUnassignedInNormal { get; set; } = true;
             public bool PassthroughUnassignedInHyper { get; set; } = false;
@@ -142,6 +145,7 @@ namespace BrivaNix.AppSettings
             {
                 LanguageCode = settings.LanguageCode ?? "",
                 Translation = (settings.Translation ?? new TranslationSettings()).Clone(),
+                DisableAccessibilityShortcuts = settings.DisableAccessibilityShortcuts,
                 MinimizeToTray = settings.MinimizeToTray,
                 StartInTray = settings.StartInTray,
                 TrayRestoreShortcut = settings.TrayRestoreShortcut ?? "",
@@ -173,6 +177,8 @@ namespace BrivaNix.AppSettings
                 InvertRightStickHorizontal = settings.InvertRightStickHorizontal,
                 KillMappedInputs = settings.KillMappedInputs,
                 EnableJapaneseImeConvertKeyReconversion = settings.EnableJapaneseImeConvertKeyReconversion,
+                ShowAllPressedStatesOnHud = settings.ShowAllPressedStatesOnHud,
+                HideTurboStateOnHud = settings.HideTurboStateOnHud,
                 BlockUnassignedInputsInLayers = settings.BlockUnassignedInputsInLayers,
                 PassthroughUnassignedInNormal = settings.PassthroughUnassignedInNormal,
                 PassthroughUnassignedInHyper = settings.PassthroughUnassignedInHyper,
@@ -252,6 +258,7 @@ namespace BrivaNix.AppSettings
             {
                 LanguageCode = p.LanguageCode ?? "",
                 Translation = (p.Translation ?? new TranslationSettings()).Clone(),
+                DisableAccessibilityShortcuts = p.DisableAccessibilityShortcuts,
                 MinimizeToTray = p.MinimizeToTray,
                 StartInTray = p.StartInTray,
                 TrayRestoreShortcut = p.TrayRestoreShortcut ?? "",
@@ -294,6 +301,8 @@ namespace BrivaNix.AppSettings
 
             outv.KillMappedInputs = p.KillMappedInputs;
             outv.EnableJapaneseImeConvertKeyReconversion = p.EnableJapaneseImeConvertKeyReconversion;
+            outv.ShowAllPressedStatesOnHud = p.ShowAllPressedStatesOnHud;
+            outv.HideTurboStateOnHud = p.HideTurboStateOnHud;
             outv.BlockUnassignedInputsInLayers = p.BlockUnassignedInputsInLayers;
             outv.PassthroughUnassignedInNormal = p.PassthroughUnassignedInNormal;
             outv.PassthroughUnassignedInHyper = p.PassthroughUnassignedInHyper;
