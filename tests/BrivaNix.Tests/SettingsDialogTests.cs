@@ -153,6 +153,7 @@ public class SettingsDialogTests
             File.Delete(b);
             LanguageManager.ChangeLanguage(before);
         }
+        Assert.Contains("ja-JP", listed);   // the language file shipped beside the exe
         Assert.Contains("xx-A", listed);
         Assert.Contains("xx-B", listed);
         Assert.Equal("bb", afterImport);

@@ -5,13 +5,15 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using BrivaNix;
 using BrivaNix.AppSettings;
+using BrivaNix.Localization;
 using BrivaNix.Translation;
 
 namespace BrivaNix.Tests;
 
 /// <summary>
 /// The runtime starts the translation host built beside the app, against a data folder made here
-/// (XDG_DATA_HOME): Local State naming the TranslateKit stand-in and one en_ja pack.
+/// (XDG_DATA_HOME): Local State naming the TranslateKit stand-in and one en_ja pack. The app's own
+/// language is Japanese (its shipped language file), so Japanese text goes out to the target.
 /// </summary>
 public sealed class TranslationTests : IDisposable
 {
@@ -34,6 +36,7 @@ public sealed class TranslationTests : IDisposable
         }));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
         File.Delete(_evidence);
+        LanguageManager.Initialize("");   // as a fresh install starts: the shipped ja-JP
     }
 
     public void Dispose()
@@ -48,24 +51,24 @@ public sealed class TranslationTests : IDisposable
     {
         var settings = new MainSettings();
         settings.Translation.Enabled = true;
-        settings.Translation.DefaultTargetLanguage = "ja";
+        settings.Translation.DefaultTargetLanguage = "en";
         string empty = "-", installed = null, missing = null;
         OnUiThread(async () =>
         {
             using var runtime = new TranslationRuntimeController(settings, () => { });
             await runtime.TranslateSelectionAsync("");
             empty = Window()?.DisplayedText;
-            await runtime.TranslateSelectionAsync("Hello world");
+            await runtime.TranslateSelectionAsync("こんにちは 世界");
             installed = Window().DisplayedText;
             settings.Translation.DefaultTargetLanguage = "de";
-            await runtime.TranslateSelectionAsync("Hello world");
+            await runtime.TranslateSelectionAsync("こんにちは 世界");
             missing = Window().DisplayedText;
         });
 
         Assert.Null(empty);
-        Assert.Equal("こんにちは 世界", installed);
-        Assert.True(ChromeConfirmedReadyPairStore.IsConfirmedReady("en", "ja"));
-        Assert.Equal(Strings.TranslationModelDownloadRequired + Environment.NewLine + "en → de", missing);
+        Assert.Equal("hello world", installed);
+        Assert.True(ChromeConfirmedReadyPairStore.IsConfirmedReady("ja", "en"));
+        Assert.Equal(Strings.TranslationModelDownloadRequired + Environment.NewLine + "ja → de", missing);
     }
 
     [Fact]
@@ -77,13 +80,13 @@ public sealed class TranslationTests : IDisposable
         try
         {
             var settings = (MainSettings)typeof(Form1).GetField("mainSettings", Private).GetValue(main);
-            settings.Translation.DefaultTargetLanguage = "ja";
+            settings.Translation.DefaultTargetLanguage = "en";
             settings.Translation.LastTargetLanguage = "";
             OnUiThread(async () =>
             {
                 using var dialog = new TranslationSettingsForm(main, settings, main.GetTranslationRuntime(), () => { });
                 dialog.Show();
-                ((TextBox)typeof(TranslationSettingsForm).GetField("_txtTest", Private).GetValue(dialog)).Text = "Hello world";
+                ((TextBox)typeof(TranslationSettingsForm).GetField("_txtTest", Private).GetValue(dialog)).Text = "こんにちは 世界";
                 dialog.Controls.OfType<GroupBox>().SelectMany(g => g.Controls.OfType<Button>())
                     .First(b => b.Text == Strings.TranslationTestGroup).PerformClick();
                 for (int i = 0; i < 400 && Window()?.DisplayedText is null or "…"; i++)
@@ -97,7 +100,7 @@ public sealed class TranslationTests : IDisposable
             main.Dispose();
         }
 
-        Assert.Equal("こんにちは 世界", shown);
+        Assert.Equal("hello world", shown);
     }
 
     [Fact]
