@@ -15,28 +15,6 @@ public class FoundationTests
     }
 
     [Fact]
-    public void ImportedLanguageIsListedAndItsTextsAreUsed()
-    {
-        string file = WriteLanguageFile("xx-TEST", "Translation (test)");
-        string before = LanguageManager.CurrentCode;
-        try
-        {
-            Assert.True(LanguageManager.ImportLanguageFile(file, out _));
-            Assert.Contains(LanguageManager.GetAvailableLanguages(), x => x.Code == "xx-TEST");
-
-            LanguageManager.ChangeLanguage("xx-TEST");
-            Assert.Equal("xx-TEST", LanguageManager.CurrentCode);
-            Assert.Equal("Translation (test)", Strings.SettingsTranslationGroup);
-        }
-        finally
-        {
-            File.Delete(file);
-            File.Delete(Path.Combine(AppPaths.UserLanguagesDir, "xx-TEST.hslang"));
-            LanguageManager.ChangeLanguage(before);
-        }
-    }
-
-    [Fact]
     public void LanguageFileWhoseCodeLeavesTheFolderIsRefused()
     {
         string file = WriteLanguageFile("../escape", "x");

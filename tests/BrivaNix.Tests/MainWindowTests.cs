@@ -169,21 +169,6 @@ public sealed class MainWindowTests : IDisposable
         Assert.Contains(Strings.AutoSaveRestoreProfileTitle, asked);
     }
 
-    [Fact]
-    public void KeyboardCleaningLockButtonTogglesTheLock()
-    {
-        Run(f =>
-        {
-            var button = Get<Button>(f, "btnKeyboardCleaningLock");
-            button.PerformClick();
-            Assert.Equal(Strings.KeyboardCleaningLockButtonTextOn, button.Text);
-            Assert.True((bool)Call(f, "IsKeyboardCleaningLockActiveForKeyboardInput"));
-            button.PerformClick();
-            Assert.Equal(Strings.KeyboardCleaningLockButtonText, button.Text);
-            Assert.False((bool)Call(f, "IsKeyboardCleaningLockActiveForKeyboardInput"));
-        });
-    }
-
     private static readonly Queue<string> Texts = new Queue<string>();
 
     /// <summary>

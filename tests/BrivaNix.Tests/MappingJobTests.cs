@@ -163,11 +163,20 @@ public class MappingJobTests : IDisposable
         try
         {
             Call("ApplyMainSettings");
-            winput_feed("pad 0 buttons=A+LB lt=200");
+            // A + LB + D-pad up/right, LT half-way, left stick up-right, right stick full left.
+            winput_feed("pad 0 buttons=A+LB+Up+Right lt=200 lx=32767 ly=32767 rx=-32768");
             DualShock4Report Report() => StandInBus.Connected.OfType<DualShock4Controller>().SingleOrDefault()?.LastReport;
             Pump(5000, _ => Report()?.Buttons.HasFlag(DualShock4Button.Cross) == true);
             Assert.Equal(DualShock4Button.Cross | DualShock4Button.ShoulderLeft | DualShock4Button.TriggerLeft, Report()?.Buttons);
-            Assert.Equal(200, Report().LeftTrigger);
+            Assert.Equal(DualShock4DPadDirection.Northeast, Report().DPad);
+            Assert.Equal(new byte[] { 200, 0, 255, 0, 0, 127 }, new[] { Report().LeftTrigger, Report().RightTrigger, Report().LeftThumbX, Report().LeftThumbY, Report().RightThumbX, Report().RightThumbY });
+
+            // B + Y + Start + Back + D-pad down, RT only, left stick down.
+            winput_feed("pad 0 buttons=B+Y+Start+Back+Down rt=90 ly=-32768");
+            Pump(5000, _ => Report().Buttons.HasFlag(DualShock4Button.Circle));
+            Assert.Equal(DualShock4Button.Circle | DualShock4Button.Triangle | DualShock4Button.Options | DualShock4Button.Share | DualShock4Button.TriggerRight, Report().Buttons);
+            Assert.Equal(DualShock4DPadDirection.South, Report().DPad);
+            Assert.Equal(new byte[] { 0, 90, 127, 255 }, new[] { Report().LeftTrigger, Report().RightTrigger, Report().LeftThumbX, Report().LeftThumbY });
         }
         finally
         {

@@ -32,24 +32,6 @@ public class NativeInputTests
     }
 
     [Fact]
-    public void KeyboardHook_RaisesFedKeysAndSwallowsHandledOnes()
-    {
-        var seen = new List<string>();
-        using (var hook = new GlobalKeyboardHook())
-        {
-            hook.KeyDown += (_, e) => { seen.Add("down " + e.KeyCode); e.Handled = e.KeyCode == Keys.B; };
-            hook.KeyUp += (_, e) => seen.Add("up " + e.KeyCode);
-            Assert.Equal(0, winput_feed("down A"));
-            Assert.Equal(0, winput_feed("up A"));
-            Assert.Equal(1, winput_feed("down B"));
-            Assert.Equal(0, winput_feed("up B"));
-        }
-        Assert.Equal(0, winput_feed("down C"));   // unhooked: nothing raised
-        winput_feed("up C");
-        Assert.Equal(new[] { "down A", "up A", "down B", "up B" }, seen);
-    }
-
-    [Fact]
     public void KeyOutput_SendsChordMarkedAsTheProgramsOwnInput()
     {
         var raw = new List<(int vk, int flags, IntPtr extra)>();

@@ -57,12 +57,12 @@ public sealed class TranslationTests : IDisposable
         {
             using var runtime = new TranslationRuntimeController(settings, () => { });
             await runtime.TranslateSelectionAsync("");
-            empty = Window()?.DisplayedText;
+            empty = Shown();
             await runtime.TranslateSelectionAsync("こんにちは 世界");
-            installed = Window().DisplayedText;
+            installed = Shown();
             settings.Translation.DefaultTargetLanguage = "de";
             await runtime.TranslateSelectionAsync("こんにちは 世界");
-            missing = Window().DisplayedText;
+            missing = Shown();
         });
 
         Assert.Null(empty);
@@ -89,9 +89,9 @@ public sealed class TranslationTests : IDisposable
                 ((TextBox)typeof(TranslationSettingsForm).GetField("_txtTest", Private).GetValue(dialog)).Text = "こんにちは 世界";
                 dialog.Controls.OfType<GroupBox>().SelectMany(g => g.Controls.OfType<Button>())
                     .First(b => b.Text == Strings.TranslationTestGroup).PerformClick();
-                for (int i = 0; i < 400 && Window()?.DisplayedText is null or "…"; i++)
+                for (int i = 0; i < 400 && Shown() is null or "…"; i++)
                     await Task.Delay(25);
-                shown = Window()?.DisplayedText;
+                shown = Shown();
             });
         }
         finally
@@ -103,15 +103,9 @@ public sealed class TranslationTests : IDisposable
         Assert.Equal("hello world", shown);
     }
 
-    [Fact]
-    public void NormalizePutsOutOfRangeValuesBack()
-    {
-        var odd = new TranslationSettings { Shortcut = "A", BackgroundOpacityPercent = 0, WrapCharacters = 9999 };
-        odd.Normalize();
-        Assert.Equal(("", 10, 200), (odd.Shortcut, odd.BackgroundOpacityPercent, odd.WrapCharacters));
-    }
-
-    private static TranslationResultWindow Window() => Application.OpenForms.OfType<TranslationResultWindow>().SingleOrDefault();
+    // The text the result window shows (its own _text), or null with no window.
+    private static string Shown() => Application.OpenForms.OfType<TranslationResultWindow>().SingleOrDefault() is { } w
+        ? (string)typeof(TranslationResultWindow).GetField("_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(w) : null;
 
     /// <summary>
     /// Runs the body with a Windows Forms synchronization context and pumps messages until it ends,

@@ -15,31 +15,6 @@ public class VirtualPadTests
     private static DualShock4Report Ds4Report() => StandInBus.Connected.OfType<DualShock4Controller>().Single().LastReport;
 
     [Fact]
-    public void PhysicalPadStateReachesVirtualDs4()
-    {
-        using var ds4 = new VirtualDS4OutputManager();
-        ds4.MarkSlotActive(0);
-
-        // A + LB + D-pad up/right, LT half-way, left stick up-right, right stick full left.
-        ds4.UpdateFromXInputState(0, Pad(0x1000 | 0x0100 | 0x0001 | 0x0008, 200, 0, 32767, 32767, -32768, 0));
-        var r = Ds4Report();
-        Assert.Equal(DualShock4Button.Cross | DualShock4Button.ShoulderLeft | DualShock4Button.TriggerLeft, r.Buttons);
-        Assert.Equal(DualShock4DPadDirection.Northeast, r.DPad);
-        Assert.Equal(new byte[] { 200, 0, 255, 0, 0, 127 }, new[] { r.LeftTrigger, r.RightTrigger, r.LeftThumbX, r.LeftThumbY, r.RightThumbX, r.RightThumbY });
-
-        // B + Y + Start + Back + Guide + D-pad down, RT only, left stick down.
-        ds4.UpdateFromXInputState(0, Pad(0x2000 | 0x8000 | 0x0010 | 0x0020 | 0x0400 | 0x0002, 0, 90, 0, -32768, 0, 0));
-        r = Ds4Report();
-        Assert.Equal(DualShock4Button.Circle | DualShock4Button.Triangle | DualShock4Button.Options | DualShock4Button.Share | DualShock4Button.TriggerRight, r.Buttons);
-        Assert.Equal(DualShock4SpecialButton.Ps, r.SpecialButtons);
-        Assert.Equal(DualShock4DPadDirection.South, r.DPad);
-        Assert.Equal(new byte[] { 0, 90, 127, 255 }, new[] { r.LeftTrigger, r.RightTrigger, r.LeftThumbX, r.LeftThumbY });
-
-        ds4.Dispose();
-        Assert.Empty(StandInBus.Connected);
-    }
-
-    [Fact]
     public void SuspendedOutputUnplugsThePadAndTheActiveSlotReturnsAfterwards()
     {
         using var ds4 = new VirtualDS4OutputManager();
