@@ -221,7 +221,8 @@ namespace BrivaNix
             top.Controls.Add(MakeButton(Strings.LuxuryResetModeButton, ResetCurrentMode));
             top.Controls.Add(MakeButton(Strings.LuxuryResetAllButton, ResetAllModes));
 
-            var bottom = new Panel { Dock = DockStyle.Bottom, Height = 40 };
+            // The panel gets the window's width first, so the right-anchored buttons stay on it.
+            var bottom = new Panel { Dock = DockStyle.Bottom, Height = 40, Width = ClientSize.Width };
             _lblStatus = new Label { AutoSize = false, Location = new Point(8, 12), Size = new Size(700, 20), Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top };
             var btnSave = new Button { Text = Strings.SaveButtonText, Size = new Size(100, 28), Location = new Point(ClientSize.Width - 216, 6), Anchor = AnchorStyles.Right | AnchorStyles.Top };
             btnSave.Click += delegate { RunUi(() => { SaveConfig(); SetStatusOverride(Strings.LuxuryExportDoneMessage, 3); }, Strings.LuxuryExportErrorTitle, Strings.LuxuryExportFailedMessageFormat); };

@@ -9,9 +9,13 @@ internal sealed partial class LuxuryChallengerForm
     /// </summary>
     private TabPage MakeSoundTab()
     {
+        // The page is given the size of the tab control that will hold it (the window less the
+        // mode list and the button rows) before the anchored controls are added, so they keep
+        // their places when it is laid out.
         var page = new TabPage(Strings.LuxuryTabSound)
         {
             AutoScroll = true,
+            Size = new Size(ClientSize.Width - 140, ClientSize.Height - 76),
         };
         var chkOverride = new CheckBox
         {
