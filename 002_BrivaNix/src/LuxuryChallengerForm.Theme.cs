@@ -416,6 +416,12 @@ namespace BrivaNix
             }, Strings.LuxuryImportErrorTitle, Strings.LuxuryImportFailedMessageFormat);
             if (LoadThemeWithPrompts(path))
                 MessageBox.Show(this, Strings.LuxuryImportDoneMessage, Strings.LuxuryImportDoneTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            else if (path != dlg.FileName)
+            {
+                // A refused import leaves no copy in the library.
+                try { File.Delete(path); } catch { }
+                RefreshThemeList();
+            }
         }
 
         private void ExportCreatorPackageWithDialog()
