@@ -245,11 +245,21 @@ namespace BrivaNix
             // The modal state is entered before the dialog is shown. CloseUsDialog, called on
             // every exit path below, is expected to undo it.
             EnterUiModal();
+            // The HUD shows the dialog's preview, so it stays in front while the dialog is open,
+            // even while Settings has dropped its TopMost.
+            bool hudWasTopMost = hudForm != null && hudForm.TopMost;
+            if (hudForm != null && !hudForm.IsDisposed)
+            {
+                hudForm.TopMost = true;
+                hudForm.BringToFront();
+            }
 
             try
             {
                 dlg.FormClosed += (_, __) =>
                 {
+                    if (hudForm != null && !hudForm.IsDisposed)
+                        hudForm.TopMost = hudWasTopMost;
                     CloseUsDialog();
                 };
 
@@ -340,6 +350,8 @@ namespace BrivaNix
                 // until this is called again.
                 _usLiveDialogSelectedAsset = asset?.Clone();
             }
+
+            ShowUsDialogLiveSelectionOnHud(_usLiveDialogSelectedName, _usLiveDialogSelectedAsset);
         }
 
         internal void ClearHsDialogLiveSelection()
@@ -349,6 +361,23 @@ namespace BrivaNix
                 _usLiveDialogSelectedKey = null;
                 _usLiveDialogSelectedName = null;
                 _usLiveDialogSelectedAsset = null;
+            }
+
+            ShowUsDialogLiveSelectionOnHud(null, null);
+        }
+
+        /// <summary>The dialog's preview on the HUD: the selected row's name and image (null clears it).</summary>
+        private void ShowUsDialogLiveSelectionOnHud(string? name, UsLabelAssetSettings? asset)
+        {
+            try
+            {
+                if (hudForm == null || hudForm.IsDisposed)
+                    return;
+                hudForm.SetUsLabelPreviewText(name);
+                hudForm.SetUsLabelAsset(asset, false);
+            }
+            catch
+            {
             }
         }
 

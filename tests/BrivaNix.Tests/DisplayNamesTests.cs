@@ -25,17 +25,25 @@ public class DisplayNamesTests
         using (var bmp = new Bitmap(4, 4)) bmp.Save(png);
         string image = null;
         using var main = new Form1();
+        // The HUD is on with its text (US HUD, US 文字), so the dialog's preview can be read off it.
+        foreach (string box in new[] { "chkHsHud", "chkHsText" })
+            ((CheckBox)typeof(Form1).GetField(box, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(main)).Checked = true;
+        var hud = (HyperHudForm)typeof(Form1).GetField("hudForm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(main);
+        UsLabelAssetSettings HudAsset() => (UsLabelAssetSettings)typeof(HyperHudForm).GetField("_usLabelAsset", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(hud);
         try
         {
             string live;
             using (var dlg = new UsDisplayNamesForm("current", Targets) { Owner = main })
             {
+                // Form1 keeps the open dialog, as ShowUsDisplayNamesDialog does.
+                typeof(Form1).GetField("_usDisplayNamesForm", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, dlg);
                 dlg.Show();
                 AddCandidates(dlg, 0, 1);
                 var list = dlg.Controls.OfType<ListView>().Single();
                 list.Items[0].Selected = true;
                 dlg.Controls.OfType<TextBox>().Single().Text = "Jump";
                 live = HudText(main, 0);
+                Assert.EndsWith("\nJump", hud.DisplayText);
                 Click(dlg, Strings.HsDisplayNamesApply);
                 list.Items[1].Selected = true;
                 dlg.Controls.OfType<TextBox>().Single().Text = "Fire";
@@ -46,9 +54,14 @@ public class DisplayNamesTests
                     Click(img, Strings.HsDisplayNamesOk);
                 });
                 Click(dlg, Strings.HsDisplayNamesImage + " " + Strings.HsDisplayNamesAssetSettings);
+                Assert.Equal(image, HudAsset().ImageRelPath);
+                Assert.EndsWith("\nFire", hud.DisplayText);
                 Click(dlg, Strings.SaveButtonText);
                 dlg.Close();
             }
+            // Closing the dialog takes its preview off the HUD.
+            Assert.Null(HudAsset());
+            Assert.DoesNotContain("Fire", hud.DisplayText);
 
             var loaded = UsDisplayNamesSettingsManager.Load("current");
             Assert.Equal(("Jump", "Fire"), (loaded.Names["N|0|0"], loaded.Names["n|0|1"]));
@@ -61,6 +74,7 @@ public class DisplayNamesTests
         }
         finally
         {
+            hud.Dispose();
             File.Delete(png);
             if (image != null) File.Delete(UsLabelAssetFileHelper.ResolveExistingAbsoluteFromProfileRelative(image));
             string saved = Path.Combine(AppPaths.ProfilesDir, AppPaths.SanitizeProfileFolderName("current") + ".hs.displaynames.json");
