@@ -43,6 +43,8 @@ internal sealed class HyperHudForm : Form
     private HudStandardSoundConfig _standardSound;
     private DateTime _standardSoundStamp;
     private DateTime _standardSoundLastUtc = DateTime.MinValue;
+    private DateTime _challengerSoundLastUtc = DateTime.MinValue;
+    private readonly Dictionary<string, DateTime> _challengerSoundEventLastUtc = new();
 
     private string _imageCachePath;
     private Image _imageCache;
@@ -192,13 +194,24 @@ internal sealed class HyperHudForm : Form
             // Releasing the triggers clears the last action unless it is to stay shown.
             if (after == HudSettingsForm.HudPreviewMode.Default && !AlwaysShowLastAction)
                 _lastActionText = "";
-            PlayStandardSound();
+            // A layer whose challenger sound overrides plays it instead of the standard sound.
+            var sound = ChallengerSound();
+            string enter = after == HudSettingsForm.HudPreviewMode.Default ? null : "Enter" + after;
+            string exit = before == HudSettingsForm.HudPreviewMode.Default ? null : "Exit" + before;
+            if (sound == null)
+                PlayStandardSound();
+            else if (sound.PreferEnterOverModeChange)
+                PlayChallengerSound(sound, enter, exit, "ModeChange");
+            else
+                PlayChallengerSound(sound, "ModeChange", enter, exit);
         }
         ApplyVisualState();
     }
 
     public void SetLastActionText(string text)
     {
+        if (!string.IsNullOrEmpty(text) && ChallengerSound() is { } sound && (text != _lastActionText || sound.ActionRepeatSameText))
+            PlayChallengerSound(sound, "Action");
         _lastActionText = text ?? "";
         Invalidate();
     }
@@ -213,17 +226,7 @@ internal sealed class HyperHudForm : Form
             if (File.Exists(abs))
             {
                 var o = asset.SoundOptions ?? HudLuxuryChallengerModeSoundSettings.CreateDefault();
-                bool adv = o.EnableAdvancedOptions;
-                var opt = new HudAudioPlaybackOptions
-                {
-                    VolumePercent = o.VolumePercent <= 0 ? 100 : Math.Max(1, Math.Min(400, o.VolumePercent)),
-                    FadeInMs = adv && o.FadeInEnabled ? Math.Max(0, Math.Min(5000, o.FadeInMs)) : 0,
-                    FadeOutMs = adv && o.FadeOutEnabled ? Math.Max(0, Math.Min(5000, o.FadeOutMs)) : 0,
-                    LoopEnabled = adv && o.LoopEnabled,
-                    LoopIntervalMs = adv && o.LoopEnabled ? Math.Max(100, o.LoopIntervalMs) : 0
-                };
-                PlayAdjusted(abs, o.PlaybackRatePercent, o.ReverbPercent, o.PlaybackMode, "hud:label",
-                    UscAudioOutputHelper.ApplyGlobalOutputSettings(opt, null));
+                PlaySoundSettings(abs, o, o.PlaybackMode, "hud:label");
             }
         }
         Invalidate();
@@ -238,6 +241,7 @@ internal sealed class HyperHudForm : Form
 
     public void ShowToastText(string text, int durationMs)
     {
+        PlayChallengerSound(ChallengerSound(), "Toast");
         _toastText = text ?? "";
         _toastUntilUtc = DateTime.UtcNow.AddMilliseconds(Math.Max(1, durationMs));
         Invalidate();
@@ -311,6 +315,70 @@ internal sealed class HyperHudForm : Form
             }
         }
         return HudAudioEngine.PlayWav(path, ParsePlaybackMode(playbackMode), busyKey, opt);
+    }
+
+    /// <summary>
+    /// Plays a WAV with one sound setting (of a label or a challenger layer): rate, reverb and
+    /// volume, fades and loop when its advanced options are on, and its own output device.
+    /// </summary>
+    internal static bool PlaySoundSettings(string abs, HudLuxuryChallengerModeSoundSettings o, string playbackMode, string busyKey)
+    {
+        bool adv = o.EnableAdvancedOptions;
+        var opt = UscAudioOutputHelper.ApplyGlobalOutputSettings(new HudAudioPlaybackOptions
+        {
+            VolumePercent = o.VolumePercent <= 0 ? 100 : Math.Max(1, Math.Min(400, o.VolumePercent)),
+            FadeInMs = adv && o.FadeInEnabled ? Math.Max(0, Math.Min(5000, o.FadeInMs)) : 0,
+            FadeOutMs = adv && o.FadeOutEnabled ? Math.Max(0, Math.Min(5000, o.FadeOutMs)) : 0,
+            LoopEnabled = adv && o.LoopEnabled,
+            LoopIntervalMs = adv && o.LoopEnabled ? Math.Max(100, o.LoopIntervalMs) : 0
+        }, null);
+        string device = o.OutputDeviceKey ?? "";
+        if (device.StartsWith("directsound:", StringComparison.OrdinalIgnoreCase) && Guid.TryParse(device.Substring("directsound:".Length), out var guid))
+            opt.DirectSoundDeviceGuid = guid;
+        else if (device.StartsWith("waveout:", StringComparison.OrdinalIgnoreCase) && int.TryParse(device.Substring("waveout:".Length), out int n))
+            opt.OutputDeviceNumber = n;
+        return PlayAdjusted(abs, o.PlaybackRatePercent, o.ReverbPercent, playbackMode, busyKey, opt);
+    }
+
+    /// <summary>
+    /// The current layer's challenger sound while the challenger config is in use (as for the
+    /// background) and the layer overrides the standard sound; else null.
+    /// </summary>
+    private HudLuxuryChallengerModeSoundSettings ChallengerSound()
+    {
+        var mode = CurrentMode;
+        if (!_luxuryChallengerEnabled && !(mode == HudSettingsForm.HudPreviewMode.Ultimate && _ultimateLuxuryEnabled)) return null;
+        var cfg = GetChallengerConfig().Sound;
+        var s = cfg == null ? null : ForMode(cfg.Default, cfg.Hyper, cfg.Ultra, cfg.Ultimate, mode);
+        return s != null && s.Override ? s : null;
+    }
+
+    /// <summary>
+    /// Plays a layer's sound for the events of one moment ("ModeChange", "EnterHyper", "Toast", ...),
+    /// first to last: each whose trigger is on, with its own file when per-trigger sounds are on
+    /// (the common one when that is unset and the fallback is on), else the common file, its own
+    /// playback mode or the common one, once its cooldown and the debounce have passed. Only the
+    /// first that plays unless several may sound at once.
+    /// </summary>
+    private void PlayChallengerSound(HudLuxuryChallengerModeSoundSettings s, params string[] events)
+    {
+        if (s == null || !s.Enabled) return;
+        var now = DateTime.UtcNow;
+        if (s.DebounceEnabled && (now - _challengerSoundLastUtc).TotalMilliseconds < s.DebounceMs) return;
+        foreach (string e in events.Where(e => e != null))
+        {
+            object Get(string prefix) => typeof(HudLuxuryChallengerModeSoundSettings).GetProperty(prefix + e).GetValue(s);
+            if (!(bool)Get("TriggerOn")) continue;
+            string rel = s.UsePerTriggerSounds ? (string)Get("RelPathOn") : s.RelPath;
+            if (string.IsNullOrWhiteSpace(rel) && s.UsePerTriggerSounds && s.FallbackToCommonSoundIfTriggerUnset) rel = s.RelPath;
+            string abs = ResolveImagePath(rel);
+            _challengerSoundEventLastUtc.TryGetValue(e, out var last);
+            if (!File.Exists(abs) || (now - last).TotalMilliseconds < (int)Get("CooldownMsOn")) continue;
+            string mode = (string)Get("PlaybackModeOn");
+            PlaySoundSettings(abs, s, string.IsNullOrWhiteSpace(mode) ? s.PlaybackMode : mode, "hud:challenger");
+            _challengerSoundEventLastUtc[e] = _challengerSoundLastUtc = now;
+            if (!s.AllowMultipleTriggersSameMoment) return;
+        }
     }
 
     private static void WriteAdjustedWav(string src, string dst, int ratePercent, int reverbPercent)
@@ -428,6 +496,8 @@ internal sealed class HyperHudForm : Form
         bool repaint = false;
         if (_toastText != null && DateTime.UtcNow >= _toastUntilUtc)
         {
+            var sound = ChallengerSound();
+            if (sound != null && sound.ToastAlsoOnHide) PlayChallengerSound(sound, "Toast");
             _toastText = null;
             repaint = true;
         }

@@ -239,21 +239,7 @@ namespace BrivaNix
             }
             string mode = SoundEventSuffix.ContainsKey(eventKey ?? "") ? (string)GetSoundEventValue(s, "PlaybackModeOn", eventKey) : "";
             if (string.IsNullOrWhiteSpace(mode)) mode = s.PlaybackMode;
-            bool adv = s.EnableAdvancedOptions;
-            var options = UscAudioOutputHelper.ApplyGlobalOutputSettings(new HudAudioPlaybackOptions
-            {
-                VolumePercent = s.VolumePercent,
-                FadeInMs = adv && s.FadeInEnabled ? s.FadeInMs : 0,
-                FadeOutMs = adv && s.FadeOutEnabled ? s.FadeOutMs : 0,
-                LoopEnabled = adv && s.LoopEnabled,
-                LoopIntervalMs = s.LoopIntervalMs,
-            });
-            string device = s.OutputDeviceKey ?? "";
-            if (device.StartsWith("directsound:", StringComparison.OrdinalIgnoreCase) && Guid.TryParse(device.Substring("directsound:".Length), out var guid))
-                options.DirectSoundDeviceGuid = guid;
-            else if (device.StartsWith("waveout:", StringComparison.OrdinalIgnoreCase) && int.TryParse(device.Substring("waveout:".Length), out int n))
-                options.OutputDeviceNumber = n;
-            HyperHudForm.PlayAdjustedWavPreview(abs, s.PlaybackRatePercent, options.VolumePercent, s.ReverbPercent, mode, options);
+            HyperHudForm.PlaySoundSettings(abs, s, mode, "hud:preview");
         }
 
         private void StopTestPlayback() => HyperHudForm.StopAdjustedWavPreviewAll();

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Reflection;
 using System.Text.Json;
 using System.Windows.Forms;
 using BrivaNix;
@@ -119,6 +120,53 @@ public class HudTests : IDisposable
         File.WriteAllText(path, JsonSerializer.Serialize(cfg));
         File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddSeconds(5));
         Assert.Equal("T2", hud.GetChallengerConfig().ThemeName);
+    }
+
+    [Fact]
+    public void ChallengerLayerSoundIsAskedOfTheAudioEngineOnItsEvents()
+    {
+        // The sounds loop, so each request stays in the engine's loop list, where it is read.
+        string dir = ProfileContext.ActiveHudIconsDir;
+        File.WriteAllText(Path.Combine(dir, "common.wav"), "");
+        File.WriteAllText(Path.Combine(dir, "enter.wav"), "");
+        var cfg = new HudLuxuryChallengerConfig();
+        var s = cfg.Sound.Hyper;
+        s.Override = s.Enabled = s.UsePerTriggerSounds = s.EnableAdvancedOptions = s.LoopEnabled = true;
+        s.LoopIntervalMs = 60000;
+        s.PlaybackMode = "overlap";
+        s.RelPath = "icons/hud/common.wav";
+        s.TriggerOnEnterHyper = true;
+        s.RelPathOnEnterHyper = "icons/hud/enter.wav";
+        s.PlaybackModeOnEnterHyper = "restart";
+        s.TriggerOnAction = true;
+        s.CooldownMsOnAction = 60000;
+        File.WriteAllText(ProfileContext.ActiveHudLuxuryChallengerConfigPath, JsonSerializer.Serialize(cfg));
+
+        var loops = (System.Collections.IList)typeof(HudAudioEngine).GetField("_loops", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        object Asked(string field) => loops.Cast<object>().Select(l => l.GetType().GetField(field)!.GetValue(l)).Single();
+        using var hud = new HyperHudForm { StartPosition = FormStartPosition.Manual };
+        hud.LuxuryChallengerEnabled = true;
+        try
+        {
+            // Entering Hyper plays its own file and mode (enter comes before the mode change).
+            hud.SetTriggerState(Keys.F13, true, Keys.F14, false);
+            Assert.Equal(Path.Combine(dir, "enter.wav"), Asked("AbsPath"));
+            Assert.Equal(HudAudioPlaybackBehavior.Restart, Asked("Behavior"));
+            Assert.Equal(60000, Asked("LoopIntervalMs"));
+
+            // An action with no file of its own falls back to the common one in the common mode,
+            // then waits out its cooldown.
+            hud.SetLastActionText("A");
+            Assert.Equal(Path.Combine(dir, "common.wav"), Asked("AbsPath"));
+            Assert.Equal(HudAudioPlaybackBehavior.Overlap, Asked("Behavior"));
+            HudAudioEngine.StopByPrefix("hud:challenger");
+            hud.SetLastActionText("B");
+            Assert.Empty(loops);
+        }
+        finally
+        {
+            HudAudioEngine.StopByPrefix("hud:challenger");
+        }
     }
 
     [Fact]
