@@ -357,6 +357,16 @@ internal sealed partial class HudSettingsForm : Form
 
     private void HudSettingsForm_FormClosing(object sender, FormClosingEventArgs e)
     {
+        // The theme editor opened from here closes first, asking about its unsaved edits.
+        foreach (var editor in OwnedForms.OfType<LuxuryChallengerForm>())
+        {
+            editor.Close();
+            if (!editor.IsDisposed)
+            {
+                e.Cancel = true;
+                return;
+            }
+        }
         if (_hud.IsDisposed) return;
         if (!_accepted && IsDirty())
         {

@@ -454,16 +454,20 @@ internal sealed class HyperHudForm : Form
 
     // ----- challenger config -----
 
+    /// <summary>While the theme editor is open, its working copy (the autosave of every edit) is shown.</summary>
     private static string ChallengerSourcePath()
         => LuxuryCreatorProtection.HasActiveLinkForCurrentProfile()
             ? ProfileContext.ActiveHudLuxuryCreatorLinkPath
-            : ProfileContext.ActiveHudLuxuryChallengerConfigPath;
+            : Application.OpenForms.OfType<LuxuryChallengerForm>().Any() && File.Exists(LuxuryChallengerForm.AutoSavePath)
+                ? LuxuryChallengerForm.AutoSavePath
+                : ProfileContext.ActiveHudLuxuryChallengerConfigPath;
 
     private static DateTime StampOf(string path) => File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.MinValue;
 
     /// <summary>
     /// The active profile's challenger config: the imported creator theme when one is linked, else
-    /// luxury_challenger.json. It is read again whenever the file's last-write time changes.
+    /// the open theme editor's working copy, else luxury_challenger.json. It is read again whenever
+    /// the file's last-write time changes.
     /// </summary>
     internal HudLuxuryChallengerConfig GetChallengerConfig()
     {

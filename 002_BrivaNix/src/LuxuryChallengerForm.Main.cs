@@ -251,7 +251,7 @@ namespace BrivaNix
 
         // ---------------------------------------------------------------- config and modes
 
-        private static string AutoSavePath => Path.Combine(ProfileContext.ActiveHudIconsAutoSaveDir, ConfigEntryName);
+        internal static string AutoSavePath => Path.Combine(ProfileContext.ActiveHudIconsAutoSaveDir, ConfigEntryName);
 
         private static string Serialize(HudLuxuryChallengerConfig c) => JsonSerializer.Serialize(c, JsonOptions);
 

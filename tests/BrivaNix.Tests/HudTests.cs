@@ -19,6 +19,8 @@ public class HudTests : IDisposable
         try { Directory.Delete(AppPaths.GetProfileDir(_profile), true); } catch { }
     }
 
+    private static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+
     private static Color Pixel(HyperHudForm hud, int x = 4, int y = 4)
     {
         using var bmp = new Bitmap(360, 90);
@@ -120,6 +122,20 @@ public class HudTests : IDisposable
         File.WriteAllText(path, JsonSerializer.Serialize(cfg));
         File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddSeconds(5));
         Assert.Equal("T2", hud.GetChallengerConfig().ThemeName);
+
+        // The theme editor opens modeless from the HUD settings dialog, and while it is open the
+        // HUD shows its unsaved working copy.
+        using var settings = new HudSettingsForm(hud);
+        settings.Show();
+        All(settings).OfType<Button>().Single(b => b.Text == Strings.HudSettingsLuxuryAdvanced).PerformClick();
+        var editor = settings.OwnedForms.OfType<LuxuryChallengerForm>().Single();
+        var bold = (CheckBox)typeof(LuxuryChallengerForm).GetField("_chkBold", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(editor)!;
+        bold.Checked = true;
+        Assert.True(hud.GetChallengerConfig().Text.Default.Bold);
+        Assert.False(JsonSerializer.Deserialize<HudLuxuryChallengerConfig>(File.ReadAllText(path))!.Text.Default.Bold);
+        bold.Checked = false;
+        settings.Close();
+        Assert.True(editor.IsDisposed);
     }
 
     [Fact]
