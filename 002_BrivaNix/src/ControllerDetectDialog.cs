@@ -49,19 +49,9 @@ internal sealed class ControllerDetectDialog : Form
 
         _lblHint = new Label { Location = new Point(12, 10), Size = new Size(576, 60), Text = Strings.SettingsControllerDetectSelectHint, ForeColor = Color.Silver };
 
-        _list = new ListView
-        {
-            Location = new Point(12, 76),
-            Size = new Size(576, 260),
-            View = View.Details,
-            CheckBoxes = true,
-            FullRowSelect = true,
-            MultiSelect = false,
-            LabelEdit = true,
-            HideSelection = false,
-            BackColor = Color.FromArgb(25, 25, 25),
-            ForeColor = Color.Gainsboro
-        };
+        _list = MakeListView(new Point(12, 76), new Size(576, 260));
+        _list.CheckBoxes = true;
+        _list.LabelEdit = true;
         _list.Columns.Add(Strings.SettingsControllerDetectColumnName, 240);
         _list.Columns.Add(Strings.SettingsControllerDetectColumnDeviceId, 320);
         _list.ItemCheck += (_, e) =>

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 namespace BrivaNix;
 
 /// <summary>
-/// The dark fixed-size dialog frame and flat button of the settings dialogs.
+/// The dark fixed-size dialog frame, flat button and details list of the settings dialogs.
 /// </summary>
 internal static class DarkDialogControls
 {
@@ -36,5 +36,20 @@ internal static class DarkDialogControls
         };
         b.FlatAppearance.BorderColor = Color.DimGray;
         return b;
+    }
+
+    internal static ListView MakeListView(Point location, Size size)
+    {
+        return new ListView
+        {
+            Location = location,
+            Size = size,
+            View = View.Details,
+            FullRowSelect = true,
+            MultiSelect = false,
+            HideSelection = false,
+            BackColor = Color.FromArgb(25, 25, 25),
+            ForeColor = Color.Gainsboro
+        };
     }
 }

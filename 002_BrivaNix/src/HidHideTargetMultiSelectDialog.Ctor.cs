@@ -113,20 +113,10 @@ namespace BrivaNix
             _hdrPanel.Controls.Add(_hdrCol1);
             _hdrPanel.Controls.Add(_hdrDivider);
 
-            _list = new ListView
-            {
-                Location = new Point(12, 82),
-                Size = new Size(436, 166),
-                View = View.Details,
-                CheckBoxes = true,
-                FullRowSelect = true,
-                MultiSelect = false,
-                HideSelection = false,
-                HeaderStyle = ColumnHeaderStyle.None,
-                BackColor = Color.FromArgb(25, 25, 25),
-                ForeColor = Color.Gainsboro,
-                BorderStyle = BorderStyle.FixedSingle
-            };
+            _list = MakeListView(new Point(12, 82), new Size(436, 166));
+            _list.CheckBoxes = true;
+            _list.HeaderStyle = ColumnHeaderStyle.None;
+            _list.BorderStyle = BorderStyle.FixedSingle;
             _list.Columns.Add(string.Empty, 250);
             _list.Columns.Add(string.Empty, 150);
             _list.Columns.Add(string.Empty, 30);

@@ -40,17 +40,7 @@ internal sealed class PadLabelSettingsForm : Form
 
         var lblHint = new Label { Location = new Point(12, 10), Size = new Size(536, 60), Text = Strings.PadLabelsHint, ForeColor = Color.Silver };
 
-        _list = new ListView
-        {
-            Location = new Point(12, 76),
-            Size = new Size(536, 260),
-            View = View.Details,
-            FullRowSelect = true,
-            MultiSelect = false,
-            HideSelection = false,
-            BackColor = Color.FromArgb(25, 25, 25),
-            ForeColor = Color.Gainsboro
-        };
+        _list = MakeListView(new Point(12, 76), new Size(536, 260));
         _list.Columns.Add(Strings.PadLabelsColDisplay, 250);
         _list.Columns.Add(Strings.PadLabelsColName, 260);
         _list.SelectedIndexChanged += (_, __) =>

@@ -78,17 +78,7 @@ internal sealed class UsDisplayNamesForm : Form
         btnAddCombo.Click += (_, __) => AddSelectedCandidates(asCombo: true);
         _lblDetails = new Label { Location = new Point(12, 230), Size = new Size(736, 24), ForeColor = Color.DarkGray };
 
-        _list = new ListView
-        {
-            Location = new Point(12, 258),
-            Size = new Size(736, 230),
-            View = View.Details,
-            FullRowSelect = true,
-            MultiSelect = false,
-            HideSelection = false,
-            BackColor = Color.FromArgb(25, 25, 25),
-            ForeColor = Color.Gainsboro
-        };
+        _list = MakeListView(new Point(12, 258), new Size(736, 230));
         _list.Columns.Add(Strings.HsDisplayNamesColMode, 100);
         _list.Columns.Add(Strings.HsDisplayNamesColTab, 100);
         _list.Columns.Add(Strings.HsDisplayNamesColButton, 110);
