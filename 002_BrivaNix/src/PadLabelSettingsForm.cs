@@ -29,14 +29,7 @@ internal sealed class PadLabelSettingsForm : Form
         _settings.PadButtonNames ??= new Dictionary<string, string>();
         _settings.PadButtonNameOrder ??= new List<string>();
 
-        Text = Strings.PadLabelsTitle;
-        Font = new Font("Segoe UI", 10f);
-        BackColor = Color.Black;
-        ForeColor = Color.Gainsboro;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false;
-        MinimizeBox = false;
-        ClientSize = new Size(560, 470);
+        ApplyDialogStyle(this, Strings.PadLabelsTitle, 10f, new Size(560, 470));
 
         var lblHint = new Label { Location = new Point(12, 10), Size = new Size(536, 60), Text = Strings.PadLabelsHint, ForeColor = Color.Silver };
 

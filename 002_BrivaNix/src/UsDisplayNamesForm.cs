@@ -45,14 +45,7 @@ internal sealed class UsDisplayNamesForm : Form
         _data = UsDisplayNamesSettingsManager.Load(_profileName);
         _savedSignature = UsDisplayNamesSettingsManager.BuildSignature(_data);
 
-        Text = Strings.SettingsHsDisplayNameChange;
-        Font = new Font("Segoe UI", 10f);
-        BackColor = Color.Black;
-        ForeColor = Color.Gainsboro;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = false;
-        MinimizeBox = false;
-        ClientSize = new Size(760, 600);
+        ApplyDialogStyle(this, Strings.SettingsHsDisplayNameChange, 10f, new Size(760, 600));
 
         var lblHint = new Label { Location = new Point(12, 10), Size = new Size(736, 40), Text = Strings.HsDisplayNamesHint, ForeColor = Color.Silver };
 
