@@ -336,7 +336,8 @@ namespace BrivaNix
 
             if (updateDisplay)
             {
-                UpdateDebugMappingForControllerResolvedInput(matchedInputId, execMode, tabIndex, rowIndex, cfg.Lower);
+                UpdateDebugMappingForControllerResolvedInput(matchedInputId, execMode, tabIndex, rowIndex, cfg.Lower,
+                    (chordParts ?? new string[0]).Select(p => Enum.TryParse(p, true, out Keys k) ? k : Keys.None).Append(key));
             }
 
             return true;

@@ -151,7 +151,7 @@ public partial class Form1 : Form
         _systemInputSwitchRuntimeCandidatesByModeAndCanonical = new Dictionary<string, List<SystemInputSwitchRuntimeCandidate>>(StringComparer.OrdinalIgnoreCase);
         _physicallyHeldMouseButtons = new HashSet<Keys>();
         _suppressedMouseDownAwaitingUp = new HashSet<Keys>();
-        _suppressedKeyDownAwaitingUp = new HashSet<Keys>();
+        _keyDownSuppressedAwaitingUp = new Dictionary<Keys, bool>();
         pressedControllerCodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         _pressedControllerLastSeenTick = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         _cameraShortcutActiveKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

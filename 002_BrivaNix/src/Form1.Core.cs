@@ -173,7 +173,7 @@ public partial class Form1
     private Dictionary<string, List<SystemInputSwitchRuntimeCandidate>> _systemInputSwitchRuntimeCandidatesByModeAndCanonical;
     private HashSet<Keys> _physicallyHeldMouseButtons;
     private HashSet<Keys> _suppressedMouseDownAwaitingUp;
-    private HashSet<Keys> _suppressedKeyDownAwaitingUp;
+    private Dictionary<Keys, bool> _keyDownSuppressedAwaitingUp;   // key → whether its down was swallowed
     private HashSet<string> pressedControllerCodes;
     private Dictionary<string, int> _pressedControllerLastSeenTick;
     private HashSet<string> _cameraShortcutActiveKeys;

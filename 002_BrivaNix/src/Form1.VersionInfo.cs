@@ -969,7 +969,7 @@ namespace BrivaNix
                 _pressedKeyLastHookDownTick.Clear();
                 _physicallyHeldMouseButtons.Clear();
                 _suppressedMouseDownAwaitingUp.Clear();
-                _suppressedKeyDownAwaitingUp.Clear();
+                _keyDownSuppressedAwaitingUp.Clear();
                 _pressedControllerLastSeenTick.Clear();
                 _pressedControllerCanonicalRefCounts.Clear();
                 pressedControllerCodes.Clear();

@@ -93,8 +93,8 @@ namespace BrivaNix
             _lblXInputPriorityWarning = new Label { Location = new Point(12, 34), Size = new Size(436, 18), ForeColor = Color.Orange, Visible = false };
             try { _toolTip.SetToolTip(_lblXInputPriorityWarning, Strings.HidHideXInputPriorityWarningTooltip); } catch { }
             _lblRule = new Label { Location = new Point(12, 34), Size = new Size(280, 18), ForeColor = Color.Silver };
-            _btnAdd = MakeButton(Strings.SettingsHidHideAddController, new Point(296, 30), new Size(72, 26));
-            _btnDelete = MakeButton(Strings.SettingsHidHideDeleteController, new Point(376, 30), new Size(72, 26));
+            _btnAdd = MakeButton(Strings.SettingsHidHideAddController, new Point(376, 30), new Size(72, 26));
+            _btnDelete = MakeButton(Strings.SettingsHidHideDeleteController, new Point(296, 30), new Size(72, 26));
             _btnDelete.Enabled = false;
 
             _lblCloakPill = new Label

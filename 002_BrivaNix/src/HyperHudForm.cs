@@ -194,7 +194,9 @@ internal sealed class HyperHudForm : Form
             // Releasing the triggers clears the last action unless it is to stay shown.
             if (after == HudSettingsForm.HudPreviewMode.Default && !AlwaysShowLastAction)
                 _lastActionText = "";
-            // A layer whose challenger sound overrides plays it instead of the standard sound.
+            // What the layer left played (a loop, say) stops with it; a layer whose challenger
+            // sound overrides plays it instead of the standard sound.
+            HudAudioEngine.StopByPrefix("hud:challenger");
             var sound = ChallengerSound();
             string enter = after == HudSettingsForm.HudPreviewMode.Default ? null : "Enter" + after;
             string exit = before == HudSettingsForm.HudPreviewMode.Default ? null : "Exit" + before;

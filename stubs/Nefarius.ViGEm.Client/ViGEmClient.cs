@@ -4,6 +4,7 @@
 // StandInBus, which keeps the last report each one submitted.
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using Nefarius.ViGEm.Client.Targets;
 
 namespace Nefarius.ViGEm.Client
@@ -53,15 +54,20 @@ namespace Nefarius.ViGEm.Client
             get { lock (_connected) return _connected.ToArray(); }
         }
 
+        // The physical XInput pads, as the input stand-in stubs/winput reports them.
+        [DllImport("libwinput.so")] private static extern uint XInputGetState(uint slot, byte[] state);
+
         /// <summary>
-        /// Plugs a pad in and returns the lowest pad index not held by another pad of its kind.
+        /// Plugs a pad in and returns the lowest pad index not held by another pad of its kind; an
+        /// Xbox 360 pad also skips the XInput user indexes that a physical pad holds.
         /// </summary>
         internal static int Plug(ViGEmTarget target)
         {
             lock (_connected)
             {
                 int index = 0;
-                while (_connected.Exists(t => t.GetType() == target.GetType() && t.Index == index)) index++;
+                while (_connected.Exists(t => t.GetType() == target.GetType() && t.Index == index) ||
+                       (target is Xbox360Controller && index < 4 && XInputGetState((uint)index, new byte[16]) == 0)) index++;
                 _connected.Add(target);
                 return index;
             }

@@ -175,6 +175,10 @@ public class HudTests : IDisposable
             hud.SetLastActionText("A");
             Assert.Equal(Path.Combine(dir, "common.wav"), Asked("AbsPath"));
             Assert.Equal(HudAudioPlaybackBehavior.Overlap, Asked("Behavior"));
+            // Leaving the layer stops the loop it started.
+            hud.SetTriggerState(Keys.F13, false, Keys.F14, false);
+            Assert.Empty(loops);
+            hud.SetTriggerState(Keys.F13, true, Keys.F14, false);
             HudAudioEngine.StopByPrefix("hud:challenger");
             hud.SetLastActionText("B");
             Assert.Empty(loops);

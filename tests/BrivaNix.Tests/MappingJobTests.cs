@@ -69,6 +69,12 @@ public class MappingJobTests : IDisposable
         Field<ComboBox>("comboHyperKey").SelectedItem = "F13";
         Map(Form1.UiMode.Hyper, 0, "A", "Left", ctrl: true);
 
+        // A's down passed in Normal, so its up passes too though Hyper maps A.
+        Assert.Equal(0, winput_feed("down A"));
+        Assert.Equal(1, winput_feed("down F13"));
+        Assert.Equal(0, winput_feed("up A"));
+        winput_feed("up F13");
+        Output();
         Assert.Equal(1, winput_feed("down F13"));
         Assert.Equal(1, winput_feed("down A"));
         Assert.Equal("down LControlKey\ndown Left\n", Output());
@@ -110,6 +116,14 @@ public class MappingJobTests : IDisposable
         Assert.Equal(string.Format(Strings.NormalMapFormat, "A", "K"), Field<Label>("labelNormalMap").Text);
         Assert.Equal(1, winput_feed("up A"));
         Assert.Equal("down K\nup K\n", Output());
+
+        // A chord row's label names its keys once.
+        Map(Form1.UiMode.Normal, 1, "D+E", "L");
+        winput_feed("down D");
+        winput_feed("down E");
+        Assert.Equal(string.Format(Strings.NormalMapFormat, "D+E", "L"), Field<Label>("labelNormalMap").Text);
+        winput_feed("up E");
+        winput_feed("up D");
     }
 
     // Timers and pad polling need the message loop; returns what was sent meanwhile.

@@ -86,6 +86,12 @@ public sealed class TranslationTests : IDisposable
             {
                 using var dialog = new TranslationSettingsForm(main, settings, main.GetTranslationRuntime(), () => { });
                 dialog.Show();
+                // The shortcut list starts with the unset entry, which makes the shortcut blank again.
+                var shortcut = (ComboBox)typeof(TranslationSettingsForm).GetField("_cmbShortcut", Private).GetValue(dialog);
+                shortcut.SelectedItem = "F13";
+                Assert.Equal("F13", settings.Translation.Shortcut);
+                shortcut.SelectedIndex = 0;
+                Assert.Equal(("", Strings.ComboUnset), (settings.Translation.Shortcut, shortcut.Text));
                 ((TextBox)typeof(TranslationSettingsForm).GetField("_txtTest", Private).GetValue(dialog)).Text = "こんにちは 世界";
                 dialog.Controls.OfType<GroupBox>().SelectMany(g => g.Controls.OfType<Button>())
                     .First(b => b.Text == Strings.TranslationTestGroup).PerformClick();

@@ -52,8 +52,9 @@ internal sealed class TranslationSettingsForm : Form
         AddCheck(basic, Strings.SettingsTranslationEnable, 14, 22, () => S.Enabled, v => S.Enabled = v);
         AddLabel(basic, Strings.TranslationShortcutLabel, 14, 54);
         _cmbShortcut = AddCombo(basic, 190, 50, 120);
+        _cmbShortcut.Items.Add(Strings.ComboUnset);   // the first entry leaves the shortcut blank
         _cmbShortcut.Items.AddRange(owner.GetAvailableTranslationLogicalKeys());
-        _cmbShortcut.SelectedIndexChanged += (_, _) => Change(() => S.Shortcut = _cmbShortcut.SelectedItem as string ?? S.Shortcut);
+        _cmbShortcut.SelectedIndexChanged += (_, _) => Change(() => S.Shortcut = _cmbShortcut.SelectedIndex == 0 ? string.Empty : _cmbShortcut.SelectedItem as string ?? S.Shortcut);
         AddLabel(basic, Strings.TranslationPhysicalTriggerLabel, 330, 54);
         _txtPhysicalTrigger = new TextBox { Location = new Point(430, 50), Width = 170, ReadOnly = true, BackColor = Color.FromArgb(40, 40, 40), ForeColor = Color.Gainsboro };
         _txtPhysicalTrigger.Click += (_, _) => owner.BeginTranslationPhysicalTriggerCapture(
@@ -150,7 +151,7 @@ internal sealed class TranslationSettingsForm : Form
         try
         {
             S.Normalize();
-            _cmbShortcut.SelectedItem = S.Shortcut;
+            _cmbShortcut.SelectedIndex = string.IsNullOrEmpty(S.Shortcut) ? 0 : _cmbShortcut.Items.IndexOf(S.Shortcut);
             _txtPhysicalTrigger.Text = _owner.FormatTranslationPhysicalTrigger(S.PhysicalTrigger);
             for (int i = 0; i < _lstAdditional.Items.Count; i++)
                 _lstAdditional.SetItemChecked(i, S.AdditionalLanguages.Any(item => SameLanguage(item, LanguageAt(i, ""))));
