@@ -223,12 +223,13 @@ namespace BrivaNix
             if (string.IsNullOrWhiteSpace(deviceKey))
                 return st;
 
-            // Settings for an unknown device key fall back to "XInput:0". When that also exists,
-            // it doubles as the merge source, so it is effectively merged with itself.
+            // Settings for an unknown device key fall back to "XInput:0", then to the defaults.
+            // When "XInput:0" exists, it doubles as the merge source, so it is effectively merged
+            // with itself.
             if (!dict.TryGetValue(deviceKey, out var s) || s == null)
             {
                 if (!dict.TryGetValue("XInput:0", out s) || s == null)
-                    return st;
+                    s = new BrivaNix.AppSettings.ControllerPerDeviceSettings();
             }
 
             var outSt = st;

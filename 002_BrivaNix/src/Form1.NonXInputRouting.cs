@@ -47,7 +47,7 @@ public partial class Form1
                 DiagLogAnalogBlocked("WinMM", deviceKey, stableId);
                 return;
             }
-            SendPhysicalStateToVirtual(settings, stableId, (uint)slot, st);
+            SendPhysicalStateToVirtual(settings, stableId, (uint)slot, st, true);
         }
         catch
         {
@@ -82,7 +82,7 @@ public partial class Form1
             var stableId = NormalizePhysicalDeviceKeyForSlotFiltering(deviceKey);
             int slot = ResolveNonXInputVirtualSlot(settings, deviceKey, stableId);
             if (slot >= 0)
-                SendPhysicalStateToVirtual(settings, stableId, (uint)slot, st);
+                SendPhysicalStateToVirtual(settings, stableId, (uint)slot, st, true);
         }
         catch
         {
@@ -124,10 +124,16 @@ public partial class Form1
         return slot == null ? -1 : slot.SlotId - 1;
     }
 
-    private void SendPhysicalStateToVirtual(MainSettings settings, string filterKey, uint slot, XInputNative.XInputState st)
+    private void SendPhysicalStateToVirtual(MainSettings settings, string filterKey, uint slot, XInputNative.XInputState st, bool fromWinMM = false)
     {
         Interlocked.Exchange(ref _diagLastPhysicalInputTicksUtc, DateTime.UtcNow.Ticks);
-        var outSt = ApplyVirtualOutputFilters(filterKey, st, settings, GetPassthroughKillCache(), IsPassthroughEnabledForMode(GetExecutionMode()));
+        var kill = GetPassthroughKillCache();
+        // A joystick's state holds its buttons under their XInput names, so its kill codes
+        // ("WinMM:J1:B1") are given in those names too.
+        if (fromWinMM && kill != null)
+            kill = new HashSet<string>(kill.Select(c => c.StartsWith("WinMM:", StringComparison.OrdinalIgnoreCase)
+                && TryMapWinMMToXInput(c.Substring("WinMM:".Length), out var x) ? "XInput:" + x : c), StringComparer.OrdinalIgnoreCase);
+        var outSt = ApplyVirtualOutputFilters(filterKey, st, settings, kill, IsPassthroughEnabledForMode(GetExecutionMode()));
         RememberPadMacroVirtualBaseState(slot, outSt);
         ApplyPadOutputOverlay(ref outSt);
         DiagLogAnalogOut(slot, outSt);

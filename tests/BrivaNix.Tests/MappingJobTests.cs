@@ -69,12 +69,13 @@ public class MappingJobTests : IDisposable
         Field<ComboBox>("comboHyperKey").SelectedItem = "F13";
         Map(Form1.UiMode.Hyper, 0, "A", "Left", ctrl: true);
 
-        // A's down passed in Normal, so its up passes too though Hyper maps A.
+        // A's down passed in Normal, so its up passes too though Hyper maps A and takes its repeat.
         Assert.Equal(0, winput_feed("down A"));
         Assert.Equal(1, winput_feed("down F13"));
+        Assert.Equal(1, winput_feed("down A"));
         Assert.Equal(0, winput_feed("up A"));
         winput_feed("up F13");
-        Output();
+        Assert.Equal("down LControlKey\ndown Left\nup Left\nup LControlKey\n", Output());
         Assert.Equal(1, winput_feed("down F13"));
         Assert.Equal(1, winput_feed("down A"));
         Assert.Equal("down LControlKey\ndown Left\n", Output());
