@@ -34,7 +34,7 @@ public class MappingJobTests : IDisposable
         try { Directory.Delete(AppPaths.GetProfileDir(_profile), true); } catch { }
     }
 
-    private static string Output()
+    internal static string Output()
     {
         var sb = new StringBuilder(1 << 16);
         winput_output(sb, sb.Capacity);

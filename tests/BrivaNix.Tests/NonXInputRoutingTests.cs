@@ -15,14 +15,6 @@ namespace BrivaNix.Tests;
 public class NonXInputRoutingTests
 {
     [DllImport("libwinput.so")] private static extern int winput_feed(string line);
-    [DllImport("libwinput.so")] private static extern int winput_output(System.Text.StringBuilder buf, int size);
-
-    private static string Output()
-    {
-        var sb = new System.Text.StringBuilder(1 << 16);
-        winput_output(sb, sb.Capacity);
-        return sb.ToString();
-    }
 
     // Mono keeps HKLM in files under MONO_REGISTRY_PATH, read at the process's first registry use:
     // the tests' machine registry is a folder of their own, where a test makes the drivers present.
@@ -87,16 +79,14 @@ public class NonXInputRoutingTests
 
                 // Options left at their defaults (none stored): button 1, mapped to K, sends K and is
                 // killed on the virtual pad; unmapped button 3 (Square) passes.
-                object Call(string name, params object[] args) => typeof(Form1).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance,
-                    null, args.Select(a => a.GetType()).ToArray(), null).Invoke(main, args);
-                ((Form1.ButtonConfig[])Call("GetTabConfigArray", Form1.UiMode.Normal, 0))[0] = new Form1.ButtonConfig
+                ((Form1.ButtonConfig[])Call(main, "GetTabConfigArray", Form1.UiMode.Normal, 0))[0] = new Form1.ButtonConfig
                 {
                     Upper = new Form1.MappingSetting { Mode = Form1.KeyMode.KeyInput, KeyText = "WinMM:J1:B1" },
                     Lower = new Form1.MappingSetting { Mode = Form1.KeyMode.KeyInput, KeyText = "K" },
                 };
-                Call("LoadConfigs", Form1.UiMode.Normal);
+                Call(main, "LoadConfigs", Form1.UiMode.Normal);
                 Get<ComboBox>(main, "comboHyperKey").SelectedItem = "F13";
-                Output();
+                MappingJobTests.Output();
                 winput_feed("joy 0 buttons=1+3 u=0 v=0");
                 Pump(() => Ds4().Item1 == DualShock4Button.Square, 5000);
                 mapped = Ds4().Item1;
@@ -111,7 +101,7 @@ public class NonXInputRoutingTests
                 inHyper = Ds4().Item1;
                 winput_feed("up F13");
                 Pump(() => false, 300);
-                sent = Output();
+                sent = MappingJobTests.Output();
 
                 var errors = new List<Exception>();
                 using var answers = Answers(errors);
@@ -133,7 +123,7 @@ public class NonXInputRoutingTests
                     reset = File.ReadAllLines(hidHideState);
                     form.Close();
                 }, errors);
-                typeof(Form1).GetMethod("ShowSettingsDialog", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(main, null);
+                Call(main, "ShowSettingsDialog");
                 if (errors.Count > 0) throw errors[0];
             });
         }

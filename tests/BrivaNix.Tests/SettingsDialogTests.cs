@@ -14,7 +14,7 @@ public class SettingsDialogTests
 
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
     internal static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, Private).GetValue(o);
-    private static object Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, Private).Invoke(o, args);
+    internal static object Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, Private, null, args.Select(a => a.GetType()).ToArray(), null).Invoke(o, args);
 
     private static void Click(Control c) => Call(c, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 2, 2, 0));
 
