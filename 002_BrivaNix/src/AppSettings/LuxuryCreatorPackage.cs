@@ -502,6 +502,8 @@ namespace BrivaNix.AppSettings
             // can land on the same file.
             foreach (char c in Path.GetInvalidFileNameChars())
                 safe = safe.Replace(c, '_');
+            if (safe.Trim('.').Length == 0)
+                safe = safe.Replace('.', '_');
             return safe;
         }
 
