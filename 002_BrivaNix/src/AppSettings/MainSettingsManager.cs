@@ -556,7 +556,7 @@ namespace BrivaNix.AppSettings
         {
             try
             {
-                SaveVirtualSlots(GetVirtualSlotsWorking());
+                WriteVirtualSlots(GetVirtualSlotsWorking());
                 ClearVirtualSlotsAutoSave();
             }
             catch
@@ -605,16 +605,21 @@ namespace BrivaNix.AppSettings
         {
             try
             {
-                settings ??= new VirtualSlotsSettings();
-
-                var path = AppPaths.VirtualSlotsSettingsPath;
-                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                var json = JsonSerializer.Serialize(settings, JsonOptions);
-                SafeFilePersistence.WriteAllTextAtomic(path, json, true);
+                WriteVirtualSlots(settings);
             }
             catch
             {
             }
+        }
+
+        private static void WriteVirtualSlots(VirtualSlotsSettings settings)
+        {
+            settings ??= new VirtualSlotsSettings();
+
+            var path = AppPaths.VirtualSlotsSettingsPath;
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            var json = JsonSerializer.Serialize(settings, JsonOptions);
+            SafeFilePersistence.WriteAllTextAtomic(path, json, true);
         }
 
         /// <summary>
