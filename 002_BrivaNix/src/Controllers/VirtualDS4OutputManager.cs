@@ -466,7 +466,7 @@ private readonly uint[] _lastButtons = new uint[4];
 
                 // The pad is stored only after Connect returns. If Connect throws, the catch below
                 // keeps the slot empty.
-                TryInvokeConvert_NoThrow(ds4, "Connect");
+                (FindBestMethod(ds4.GetType(), "Connect", Array.Empty<object>()) ?? throw new MissingMethodException("Connect")).Invoke(ds4, null);
 
                 _pads[slot] = ds4;
 _connected[slot] = true;
