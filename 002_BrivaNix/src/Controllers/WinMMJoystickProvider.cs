@@ -530,6 +530,7 @@ namespace BrivaNix.Controllers
                     EmitAllUpsFromPrev(id);
                     anyEdge = true;
                 }
+                lock (_capsLock) { _capsCache.Remove(id); }
                 _prevConnected[id] = false;
                 _prevButtons[id] = 0;
                 _prevPov[id] = null;
