@@ -514,11 +514,11 @@ namespace BrivaNix
                 // srcIdx uses analog trigger indices: LT=11(X360)/7(DS4), RT=12(X360)/8(DS4)
                 if (left)
                 {
-                    if (srcIdx == 7 || srcIdx == 11) return src.Gamepad.bLeftTrigger;
+                    if (srcIdx == (isX360Output ? 11 : 7)) return src.Gamepad.bLeftTrigger;
                 }
                 else
                 {
-                    if (srcIdx == 8 || srcIdx == 12) return src.Gamepad.bRightTrigger;
+                    if (srcIdx == (isX360Output ? 12 : 8)) return src.Gamepad.bRightTrigger;
                 }
 
                 // Otherwise treat as a digital button index (A/B/X/Y/LB/RB/etc.)
