@@ -647,6 +647,10 @@ namespace BrivaNix
                         PurgePressedWinMMJoyId(preferredJoyId);
                     }
 
+                    if (isHyperTrigger || isUltraTrigger) {
+                        RemovePressedControllerCanonical(bindingText);
+                    }
+
                     pressedSetChanged = true;
                     if (IsFullControllerTraceEnabled) {
                         TraceControllerFlow($"ButtonUp ignore raw={binding} reason=prefer_xinput_raw_shadow");
