@@ -74,6 +74,7 @@ namespace BrivaNix
             AccessibilityShortcutSuppressor.ApplyOrRestore(mainSettings.DisableAccessibilityShortcuts);
             StartupRegistration.Apply(mainSettings.RunAtStartup);
 
+            bool initialApplyCompleted = false;
             try
             {
                 // X360 出力の ON/OFF は設定に追従する
@@ -209,8 +210,9 @@ namespace BrivaNix
                 // This is skipped if anything above throws outside its own catch, so the next call
                 // still sees the old value and repeats the transition.
                 _prevVirtualX360Enabled = mainSettings.EnableVirtualX360Output;
-                // Cleared inside the try: if an exception escapes above, the later check still
-                // treats this call as the initial apply.
+                // Cleared inside the try: if an exception escapes above, a later call still
+                // treats itself as the initial apply.
+                initialApplyCompleted = _isInitialApplyMainSettings;
                 _isInitialApplyMainSettings = false;
             }
             catch (Exception ex)
@@ -237,7 +239,7 @@ namespace BrivaNix
 
             // Known controllers are auto-activated only on the first apply that completes the
             // block above, not on later settings changes.
-            if (_isInitialApplyMainSettings)
+            if (initialApplyCompleted)
             {
                 if (mainSettings.EnableVirtualX360Output)
                 {
