@@ -841,12 +841,16 @@ namespace BrivaNix
                         if (!matches)
                             return;
 
-                        // The stable key is recorded as matched before the setter runs, so it
-                        // counts for this pass even if a later step throws.
-                        matchedNow.Add(stableKey);
+                        // The stable key and action are recorded as matched before the setter
+                        // runs, so they count for this pass even if a later step throws.
+                        string activeKey = stableKey + "|" + actionName;
+                        matchedNow.Add(activeKey);
 
-                        // Nothing here checks whether the chord was already held. Each call in
-                        // which the chord still matches applies the setter again.
+                        // A held chord applies the setter once. It applies again only after the
+                        // chord stops matching and is pressed again.
+                        if (!_touchpadShortcutActiveKeys.Add(activeKey))
+                            return;
+
                         setter();
                         changed = true;
 
