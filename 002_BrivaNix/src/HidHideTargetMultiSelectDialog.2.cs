@@ -838,6 +838,8 @@ namespace BrivaNix
                         if (!cur.Equals("LButton", StringComparison.OrdinalIgnoreCase) && !cur.Equals("RButton", StringComparison.OrdinalIgnoreCase))
                         {
                             AddCameraChordToken(cur);
+                            // The fallback never reports a release, so the token is not kept as held.
+                            _camChordDown.Remove(cur);
                         }
                     }
                 }

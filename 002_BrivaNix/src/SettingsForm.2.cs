@@ -652,7 +652,11 @@ private void TrayShortcutPollTimer_Tick(object sender, EventArgs e)
             {
                 _trayLastControllerInput = label;
                 if (!label.Equals("LButton", StringComparison.OrdinalIgnoreCase) && !label.Equals("RButton", StringComparison.OrdinalIgnoreCase))
+                {
                     AddTrayShortcutChordToken(label);
+                    // The fallback never reports a release, so the token is not kept as held.
+                    _trayChordDown.Remove(label);
+                }
             }
         }
 
