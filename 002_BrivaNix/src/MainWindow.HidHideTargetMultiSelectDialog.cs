@@ -49,6 +49,11 @@ namespace BrivaNix
                     prevCurrent = (_list.SelectedItems.Count > 0)
                         ? (_list.SelectedItems[0].Tag as Item)?.Key
                         : null;
+
+                    // An empty UI snapshot is kept as a key that matches no row, so nothing is
+                    // ticked instead of the enabled-slot defaults.
+                    if (prevChecked.Count == 0)
+                        prevChecked.Add(string.Empty);
                 }
                 catch { }
             }
@@ -348,9 +353,9 @@ namespace BrivaNix
 
 					lvi.ForeColor = isConnected ? _list.ForeColor : Color.DimGray;
 
-	                    // Offline rows are never ticked, even if the profile lists them, so the
-	                    // saved tick for an offline device is not carried into the list state.
-	                    lvi.Checked = isConnected && checkedKeys.Contains(raw);
+	                    // Offline rows keep their saved tick, so an offline device stays in the
+	                    // list state and can still be cloaked when plugged in later.
+	                    lvi.Checked = checkedKeys.Contains(raw);
 
 	                    item.IsConnected = isConnected;
 	                    lvi.Tag = item;
