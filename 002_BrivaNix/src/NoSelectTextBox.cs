@@ -52,11 +52,13 @@ namespace BrivaNix
                 return;
             }
 
-            // Button-up is also kept from the native control and only raised as MouseUp.
+            // Button-up is also kept from the native control and raised as MouseUp, Click and MouseClick.
             if (m.Msg == WM_LBUTTONUP || m.Msg == WM_RBUTTONUP)
             {
                 MouseEventArgs e = CreateMouseEventArgsFromMessage(m);
                 OnMouseUp(e);
+                OnClick(e);
+                OnMouseClick(e);
                 return;
             }
 
