@@ -52,6 +52,9 @@ public sealed class TranslationTests : IDisposable
         var settings = new MainSettings();
         settings.Translation.Enabled = true;
         settings.Translation.DefaultTargetLanguage = "en";
+        // An older install's evidence file: a flat dictionary of confirmed pairs.
+        Directory.CreateDirectory(Path.GetDirectoryName(_evidence));
+        File.WriteAllText(_evidence, "{\"ja|fr\":{\"Source\":\"ja\",\"Target\":\"fr\",\"ConfirmedAtUtc\":\"2025-01-01T00:00:00+00:00\",\"Evidence\":\"\"}}");
         string empty = "-", installed = null, missing = null;
         OnUiThread(async () =>
         {
@@ -68,6 +71,7 @@ public sealed class TranslationTests : IDisposable
         Assert.Null(empty);
         Assert.Equal("hello world", installed);
         Assert.True(ChromeConfirmedReadyPairStore.IsConfirmedReady("ja", "en"));
+        Assert.True(ChromeConfirmedReadyPairStore.IsConfirmedReady("ja", "fr"));
         Assert.Equal(Strings.TranslationModelDownloadRequired + Environment.NewLine + "ja → de", missing);
     }
 

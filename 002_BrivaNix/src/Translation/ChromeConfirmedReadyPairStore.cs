@@ -188,7 +188,9 @@ internal static class ChromeConfirmedReadyPairStore
                 return NewDocument();
             var json = File.ReadAllText(StatePath, System.Text.Encoding.UTF8);
             var document = JsonSerializer.Deserialize<ReadyEvidenceDocument>(json, JsonOptions);
-            if (document?.SchemaVersion == CurrentSchemaVersion && document.Pairs is not null)
+            using var parsed = JsonDocument.Parse(json);
+            if (document?.SchemaVersion == CurrentSchemaVersion && document.Pairs is not null
+                && parsed.RootElement.TryGetProperty(nameof(ReadyEvidenceDocument.SchemaVersion), out _))
             {
                 // Rebuilt because deserialization creates a case-sensitive dictionary and drops
                 // the comparer.
