@@ -527,6 +527,8 @@ namespace BrivaNix
 
                 // Passing true keeps the tempBase folder as the archive's single root entry, which
                 // is one of the two shapes the import accepts.
+                if (File.Exists(sfd.FileName))
+                    File.Delete(sfd.FileName);
                 System.IO.Compression.ZipFile.CreateFromDirectory(
                     tempArchiveDir,
                     sfd.FileName,

@@ -97,13 +97,15 @@ public sealed class MainWindowTests : IDisposable
                 Click(f, "btnSave");
                 Click(f, "btnExport", zip);
                 Assert.True(File.Exists(zip));
+                // A second export over the same file replaces it.
+                Click(f, "btnExport", zip);
 
                 Row(f).Lower.comboSpecial.SelectedIndex = 0;
                 Click(f, "btnImport", zip);
                 Assert.Equal("Profile_2", Get<ComboBox>(f, "comboProfile").SelectedItem);
                 Assert.Equal(3, Row(f).Lower.comboSpecial.SelectedIndex);
                 Assert.True(File.Exists(Path.Combine(Profiles, "Profile_2", "profile.json")));
-            });
+            }, asked => Assert.Equal(2, asked.Count(title => title == Strings.ProfileExportDoneTitle)));
         }
         finally
         {
@@ -193,7 +195,9 @@ public sealed class MainWindowTests : IDisposable
             Control box = controls.FirstOrDefault(c => c is TextBox || c.GetType() == typeof(ComboBox) && ((ComboBox)c).DropDownStyle == ComboBoxStyle.DropDown);
             if (box != null && Texts.Count > 0)
                 box.Text = Texts.Dequeue();
-            ((dialog.AcceptButton as Button) ?? controls.OfType<Button>().First()).PerformClick();
+            var accept = (dialog.AcceptButton as Button) ?? controls.OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.OK) ?? controls.OfType<Button>().First();
+            // Clicked after this tick returns, so a question that the click opens gets its own tick.
+            dialog.BeginInvoke((Action)accept.PerformClick);
         };
         timer.Start();
         var form = new Form1();
