@@ -278,7 +278,7 @@ namespace BrivaNix
             // still alive.
             if (panelTestArea != null && !panelTestArea.IsDisposed) return;
 
-            int leftStart = (labelHyperMap != null) ? labelHyperMap.Right + 20 : ControllerPadMacroTriggerLatchMs;
+            int leftStart = (labelHyperMap != null) ? labelHyperMap.Right + 20 : 220;
             const int preferredWidth = 180;
             const int padding = 8;
             int rightReserve = (btnSave != null) ? btnSave.Width : 120;

@@ -26,8 +26,7 @@ public partial class Form1
     private const int ButtonRowMinUsableGroupW = 510;
     private const int ButtonRowFallbackGroupW = 520;
 
-    // Runtime timing. Some of these values double as header coordinates in InitializeUI, and
-    // SystemInputSwitchLocalBypassMs as the left Shift key code (0xA0).
+    // Runtime timing.
     private const int ControllerPadMacroTriggerLatchMs = 220;
     private const int PressedKeyStaleTimeoutMs = 400;
     private const int SystemInputSwitchDisplayStaleTimeoutMs = 80;

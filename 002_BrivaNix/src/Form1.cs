@@ -39,8 +39,8 @@ public partial class Form1 : Form
         btnModeNormal = new Button
         {
             Text = Strings.ModeNormalButton,
-            Location = new Point(ControllerPadMacroTriggerLatchMs, 18),
-            Size = new Size(ButtonRowGroupH, 30),
+            Location = new Point(220, 18),
+            Size = new Size(100, 30),
             FlatStyle = FlatStyle.Flat,
             BackColor = Color.LimeGreen,
             ForeColor = Color.Black
@@ -52,7 +52,7 @@ public partial class Form1 : Form
         {
             Text = Strings.ModeHyperButton,
             Location = new Point(330, 18),
-            Size = new Size(ButtonRowGroupH, 30),
+            Size = new Size(100, 30),
             FlatStyle = FlatStyle.Flat,
             BackColor = Color.Black,
             ForeColor = Color.White
@@ -64,7 +64,7 @@ public partial class Form1 : Form
         {
             Text = Strings.ModeUltraButton,
             Location = new Point(440, 18),
-            Size = new Size(ButtonRowGroupH, 30),
+            Size = new Size(100, 30),
             FlatStyle = FlatStyle.Flat,
             BackColor = Color.Black,
             ForeColor = Color.White
@@ -76,7 +76,7 @@ public partial class Form1 : Form
         {
             Text = Strings.ModeUltimateButton,
             Location = new Point(550, 18),
-            Size = new Size(ButtonRowGroupH, 28),
+            Size = new Size(100, 28),
             FlatStyle = FlatStyle.Flat,
             BackColor = Color.Black,
             ForeColor = Color.White
@@ -153,8 +153,8 @@ public partial class Form1 : Form
 
         comboHyperKey = new ComboBox
         {
-            Location = new Point(ControllerPadMacroTriggerLatchMs, 59),
-            Width = ButtonRowGroupH,
+            Location = new Point(220, 59),
+            Width = 100,
             DropDownStyle = ComboBoxStyle.DropDownList,
             Visible = false
         };
@@ -172,8 +172,8 @@ public partial class Form1 : Form
 
         comboUltraKey = new ComboBox
         {
-            Location = new Point(ControllerPadMacroTriggerLatchMs, 59),
-            Width = ButtonRowGroupH,
+            Location = new Point(220, 59),
+            Width = 100,
             DropDownStyle = ComboBoxStyle.DropDownList,
             Visible = false
         };
@@ -212,7 +212,7 @@ public partial class Form1 : Form
         // rather than by typing.
         txtHyperPhysical = new NoSelectTextBox
         {
-            Location = new Point(ControllerPadMacroTriggerLatchMs, 83),
+            Location = new Point(220, 83),
             Width = 110,
             ReadOnly = true,
             BackColor = Color.Black,
@@ -226,7 +226,7 @@ public partial class Form1 : Form
 
         txtUltraPhysical = new NoSelectTextBox
         {
-            Location = new Point(ControllerPadMacroTriggerLatchMs, 83),
+            Location = new Point(220, 83),
             Width = 110,
             ReadOnly = true,
             BackColor = Color.Black,
@@ -281,7 +281,7 @@ public partial class Form1 : Form
         chkHsTransparent = new CheckBox
         {
             Text = Strings.HsTransparentLabel,
-            Location = new Point(340, SystemInputSwitchDisplayStaleTimeoutMs),
+            Location = new Point(340, 80),
             AutoSize = true,
             ForeColor = Color.Violet,
             BackColor = Color.Black
@@ -296,7 +296,7 @@ public partial class Form1 : Form
         chkHsText = new CheckBox
         {
             Text = Strings.HsTextLabel,
-            Location = new Point(430, SystemInputSwitchDisplayStaleTimeoutMs),
+            Location = new Point(430, 80),
             AutoSize = true,
             ForeColor = Color.Violet,
             BackColor = Color.Black,
@@ -312,7 +312,7 @@ public partial class Form1 : Form
         // The count is limited to 1 to 16, with a default of 5.
         numTurboBulkCurrentTab = new NumericUpDown
         {
-            Location = new Point(340, ButtonRowsGapY),
+            Location = new Point(340, 102),
             Width = 52,
             Minimum = 1,
             Maximum = 16,
@@ -327,7 +327,7 @@ public partial class Form1 : Form
         btnTurboBulkConvertCurrentTab = new Button
         {
             Text = Strings.TurboBulkConvertButtonText,
-            Location = new Point(398, ButtonRowGroupH),
+            Location = new Point(398, 100),
             Size = new Size(132, 24),
             FlatStyle = FlatStyle.Flat,
             BackColor = Color.Black,
@@ -395,7 +395,7 @@ public partial class Form1 : Form
         {
             Text = Strings.ImportButtonText,
             Location = new Point(760, 58),
-            Size = new Size(SystemInputSwitchDisplayStaleTimeoutMs, 28),
+            Size = new Size(80, 28),
             FlatStyle = FlatStyle.Flat,
             BackColor = Color.Black,
             ForeColor = Color.White
@@ -407,7 +407,7 @@ public partial class Form1 : Form
         {
             Text = Strings.ExportButtonText,
             Location = new Point(845, 58),
-            Size = new Size(SystemInputSwitchDisplayStaleTimeoutMs, 28),
+            Size = new Size(80, 28),
             FlatStyle = FlatStyle.Flat,
             BackColor = Color.Black,
             ForeColor = Color.White
@@ -544,7 +544,7 @@ public partial class Form1 : Form
         {
             Text = Strings.PressedCleanButtonText,
             Location = new Point(0, 0),
-            Size = new Size(ButtonRowGroupH, 28),
+            Size = new Size(100, 28),
             FlatStyle = FlatStyle.Flat,
             BackColor = Color.FromArgb(45, 45, 45),
             ForeColor = Color.DimGray
@@ -556,7 +556,7 @@ public partial class Form1 : Form
         {
             Text = Strings.MainUndoButtonText,
             Location = new Point(0, 0),
-            Size = new Size(ButtonRowGroupH, 28),
+            Size = new Size(100, 28),
             FlatStyle = FlatStyle.Flat,
             BackColor = Color.FromArgb(45, 45, 45),
             ForeColor = Color.White
@@ -568,7 +568,7 @@ public partial class Form1 : Form
         {
             Text = Strings.MainRedoButtonText,
             Location = new Point(0, 0),
-            Size = new Size(ButtonRowGroupH, 28),
+            Size = new Size(100, 28),
             FlatStyle = FlatStyle.Flat,
             BackColor = Color.FromArgb(45, 45, 45),
             ForeColor = Color.White
@@ -612,7 +612,7 @@ public partial class Form1 : Form
         {
             Text = Strings.SettingsButtonText,
             Location = new Point(0, 0),
-            Size = new Size(ButtonRowGroupH, 28),
+            Size = new Size(100, 28),
             FlatStyle = FlatStyle.Flat,
             BackColor = Color.FromArgb(45, 45, 45),
             ForeColor = Color.White
@@ -624,7 +624,7 @@ public partial class Form1 : Form
         {
             Text = Strings.AboutButtonText,
             Location = new Point(0, 0),
-            Size = new Size(ButtonRowGroupH, 28),
+            Size = new Size(100, 28),
             FlatStyle = FlatStyle.Flat,
             BackColor = Color.FromArgb(45, 45, 45),
             ForeColor = Color.White
@@ -636,7 +636,7 @@ public partial class Form1 : Form
         btnSave = new Button
         {
             Text = Strings.SaveButtonText,
-            Size = new Size(ButtonRowGroupH, 28),
+            Size = new Size(100, 28),
             FlatStyle = FlatStyle.Flat,
             BackColor = Color.LimeGreen,
             ForeColor = Color.Black

@@ -762,7 +762,7 @@ namespace BrivaNix
                 mainToolTip = new ToolTip
                 {
                     AutoPopDelay = 8000,
-                    InitialDelay = PressedKeyStaleTimeoutMs,
+                    InitialDelay = 400,
                     ReshowDelay = 100,
                     ShowAlways = true
                 };
