@@ -465,7 +465,7 @@ namespace BrivaNix
             var pressedSetChanged = false;
             lock (_inputStateLock) {
                 // XInput shadows the matching WinMM joystick first, so a WinMM report arriving
-                // afterwards is dropped at line 426.
+                // afterwards is dropped by the _shadowedWinMMJoyIds check below.
                 if (binding.Device.Equals("XInput", StringComparison.OrdinalIgnoreCase)) {
                     // XInput button down — proactively shadow any matching WinMM entry
                     // so the WinMM polling thread cannot insert a race entry.
@@ -498,7 +498,7 @@ namespace BrivaNix
                         TryGetWinMMXInputCandidates(binding.Code, out var eNativeIndex, out var eCanonicalIndex)) {
                         if (IsXInputCodeCurrentlyDown(eNativeIndex) || IsXInputCodeCurrentlyDown(eCanonicalIndex)) {
                             // The joy id is shadowed so later reports from this WinMM device are
-                            // dropped by the check at line 426 without recomputing candidates.
+                            // dropped by the _shadowedWinMMJoyIds check without recomputing candidates.
                             MarkWinMMJoyIdShadowed(nonXIJoyId);
                             shouldIgnoreBinding = true;
                         }
@@ -535,8 +535,8 @@ namespace BrivaNix
 
                 // A layer trigger must count as held even when its raw report is dropped as a
                 // duplicate. Without this the layer would never engage from a shadowed source.
-                // This only runs when the binding was ignored, so line 469 has not already counted
-                // it.
+                // This only runs when the binding was ignored, so the AddPressedControllerCanonical
+                // call above has not already counted it.
                 if ((isHyperTrigger || isUltraTrigger) && shouldIgnoreBinding) {
                     pressedSetChanged = AddPressedControllerCanonical(bindingText) || pressedSetChanged;
                 }

@@ -353,7 +353,7 @@ namespace BrivaNix
                 }
 
                 // 日本語だけ、Donateボタンから離れた高位置にSHORTCUTS gvimを移す。
-                // v3.1.4 via codexでは、HUD Resetボタン直下の40pxでは余裕が足りず縦幅が詰まっていた。
+                // HUD Resetボタン直下の40pxでは余裕が足りず縦幅が詰まっていた。
                 // Language/Donate/HUD側のボタン位置・アイコン/テキスト表示は崩さず、gvim見出しだけ独自化する。
                 if (labelGuide != null)
                 {
@@ -522,7 +522,6 @@ namespace BrivaNix
             }
         }
 
-        // v3.1.3 via GPT / Codex:
         // Web2テーマをタブ面だけの変更にしないため、メインUIの色適用は
         // このForm内を左右どちらから開いても同じClassicへ戻せるように、
         // 元表示スナップショットを持ち、Web2時は画面全体の部品へ含有色を適用する。

@@ -215,7 +215,7 @@ namespace BrivaNix
                     .OrderBy(s => s.SlotId)
                     .ToList();
 
-                // BuildList also shows SAVED imports that are NOT currently connected, so users can still
+                // PopulateListFromProfiles also shows SAVED imports that are NOT currently connected, so users can still
                 // choose offline controllers and have HidHide cloak them when plugged in later.
                 var displayEntries = new List<(string vidPid, int slotId, string displayName, string deviceInstancePath, bool slotEnabled)>();
                 try
