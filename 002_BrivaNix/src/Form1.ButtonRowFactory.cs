@@ -55,12 +55,12 @@ public partial class Form1 : Form
             BackColor = Color.Black
         };
 
-        int rigTextX = 260;
+        int targetEditorX = 260;
         // Right column starts 120 px in from the right edge: a 110 px checkbox plus a 10 px
-        // margin. rigTextW fills the gap between x=260 and that column minus 10 px, but never
+        // margin. targetEditorW fills the gap between x=260 and that column minus 10 px, but never
         // below 120; e.g. groupWidth 600 gives rightBodyX 480 and width 210.
         int rightBodyX = groupWidth - 10 - 110;
-        int rigTextW = Math.Max(120, rightBodyX - 10 - rigTextX);
+        int targetEditorW = Math.Max(120, rightBodyX - 10 - targetEditorX);
 
         // The three mode radios sit in their own panel per action so upper and lower form separate
         // radio groups; in one container, checking a lower radio would uncheck the upper one.
@@ -98,8 +98,8 @@ public partial class Form1 : Form
 
         row.Upper.txtKey = new TextBox
         {
-            Location = new Point(rigTextX, upperY - 6),
-            Width = rigTextW,
+            Location = new Point(targetEditorX, upperY - 6),
+            Width = targetEditorW,
             ReadOnly = true,
             Enabled = false,
             ShortcutsEnabled = false,
@@ -120,15 +120,15 @@ public partial class Form1 : Form
 
         row.Upper.comboSpecial = new ComboBox
         {
-            Location = new Point(rigTextX, upperY - 6),
-            Width = rigTextW,
+            Location = new Point(targetEditorX, upperY - 6),
+            Width = targetEditorW,
             DropDownStyle = ComboBoxStyle.DropDownList
         };
         FillSpecialCombo(row.Upper.comboSpecial);
         row.Upper.comboOther = new ComboBox
         {
-            Location = new Point(rigTextX, upperY - 6),
-            Width = rigTextW,
+            Location = new Point(targetEditorX, upperY - 6),
+            Width = targetEditorW,
             DropDownStyle = ComboBoxStyle.DropDownList,
             Visible = false
         };
@@ -237,8 +237,8 @@ public partial class Form1 : Form
 
         row.Lower.txtKey = new TextBox
         {
-            Location = new Point(rigTextX, lowerTargetY - 6),
-            Width = rigTextW,
+            Location = new Point(targetEditorX, lowerTargetY - 6),
+            Width = targetEditorW,
             ReadOnly = true,
             Enabled = false,
             ShortcutsEnabled = false,
@@ -255,15 +255,15 @@ public partial class Form1 : Form
 
         row.Lower.comboSpecial = new ComboBox
         {
-            Location = new Point(rigTextX, lowerTargetY - 6),
-            Width = rigTextW,
+            Location = new Point(targetEditorX, lowerTargetY - 6),
+            Width = targetEditorW,
             DropDownStyle = ComboBoxStyle.DropDownList
         };
         FillSpecialCombo(row.Lower.comboSpecial);
         row.Lower.comboOther = new ComboBox
         {
-            Location = new Point(rigTextX, lowerTargetY - 6),
-            Width = rigTextW,
+            Location = new Point(targetEditorX, lowerTargetY - 6),
+            Width = targetEditorW,
             DropDownStyle = ComboBoxStyle.DropDownList,
             Visible = false
         };

@@ -542,10 +542,10 @@ namespace BrivaNix
                 // captured.
                 if (buttonKey == Keys.LButton || buttonKey == Keys.RButton)
                 {
-                    bool keepCaptureForTranslationDbs = IsTranslationPhysicalTriggerCaptureTarget(activeKeyCapture);
+                    bool keepCaptureOnClick = IsTranslationPhysicalTriggerCaptureTarget(activeKeyCapture);
                     UiMode capMode; bool capIsUs;
-                    if (!keepCaptureForTranslationDbs && TryGetKeyCaptureContext(activeKeyCapture, out capMode, out capIsUs)) keepCaptureForTranslationDbs = !capIsUs && capMode != UiMode.Normal;
-                    if (!keepCaptureForTranslationDbs) {
+                    if (!keepCaptureOnClick && TryGetKeyCaptureContext(activeKeyCapture, out capMode, out capIsUs)) keepCaptureOnClick = !capIsUs && capMode != UiMode.Normal;
+                    if (!keepCaptureOnClick) {
                         CancelActiveKeyCaptureAndRestore();
                         return false;
                     }

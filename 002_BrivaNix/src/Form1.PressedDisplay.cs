@@ -115,16 +115,16 @@ namespace BrivaNix
                 bool inputDpadRight = false;
                 bool inputDpadDown = false;
                 bool inputDpadLeft = false;
-                bool anyXInputationSnapshot = false;
+                bool anyDpadInSnapshot = false;
                 foreach (string cx in controllerSnapshot)
                 {
                     ControllerBinding cb;
                     if (ControllerBinding.TryParse(cx, out cb) && cb.Device.Equals("XInput", StringComparison.OrdinalIgnoreCase))
                     {
-                        if (cb.Code.Equals("DPadUp", StringComparison.OrdinalIgnoreCase) || cb.Code.Equals("Up", StringComparison.OrdinalIgnoreCase) || cb.Code.Equals("UpKey", StringComparison.OrdinalIgnoreCase))    { inputDpadUp    = true; anyXInputationSnapshot = true; }
-                        else if (cb.Code.Equals("DPadRight", StringComparison.OrdinalIgnoreCase) || cb.Code.Equals("Right", StringComparison.OrdinalIgnoreCase) || cb.Code.Equals("RightKey", StringComparison.OrdinalIgnoreCase)) { inputDpadRight = true; anyXInputationSnapshot = true; }
-                        else if (cb.Code.Equals("DPadDown", StringComparison.OrdinalIgnoreCase) || cb.Code.Equals("Down", StringComparison.OrdinalIgnoreCase) || cb.Code.Equals("DownKey", StringComparison.OrdinalIgnoreCase))  { inputDpadDown  = true; anyXInputationSnapshot = true; }
-                        else if (cb.Code.Equals("DPadLeft", StringComparison.OrdinalIgnoreCase) || cb.Code.Equals("Left", StringComparison.OrdinalIgnoreCase) || cb.Code.Equals("LeftKey", StringComparison.OrdinalIgnoreCase))  { inputDpadLeft  = true; anyXInputationSnapshot = true; }
+                        if (cb.Code.Equals("DPadUp", StringComparison.OrdinalIgnoreCase) || cb.Code.Equals("Up", StringComparison.OrdinalIgnoreCase) || cb.Code.Equals("UpKey", StringComparison.OrdinalIgnoreCase))    { inputDpadUp    = true; anyDpadInSnapshot = true; }
+                        else if (cb.Code.Equals("DPadRight", StringComparison.OrdinalIgnoreCase) || cb.Code.Equals("Right", StringComparison.OrdinalIgnoreCase) || cb.Code.Equals("RightKey", StringComparison.OrdinalIgnoreCase)) { inputDpadRight = true; anyDpadInSnapshot = true; }
+                        else if (cb.Code.Equals("DPadDown", StringComparison.OrdinalIgnoreCase) || cb.Code.Equals("Down", StringComparison.OrdinalIgnoreCase) || cb.Code.Equals("DownKey", StringComparison.OrdinalIgnoreCase))  { inputDpadDown  = true; anyDpadInSnapshot = true; }
+                        else if (cb.Code.Equals("DPadLeft", StringComparison.OrdinalIgnoreCase) || cb.Code.Equals("Left", StringComparison.OrdinalIgnoreCase) || cb.Code.Equals("LeftKey", StringComparison.OrdinalIgnoreCase))  { inputDpadLeft  = true; anyDpadInSnapshot = true; }
                     }
                 }
 
@@ -214,7 +214,7 @@ namespace BrivaNix
                 // Synthetic XInput D-pad parts are added only when the D-pad state came from the
                 // live fallback and the snapshot held no XInput D-pad code of its own. Otherwise
                 // the real codes are already in the snapshot and would show twice.
-                if (mainSettings.EnableXInput && (inputDpadUp || inputDpadRight || inputDpadDown || inputDpadLeft) && !anyXInputationSnapshot)
+                if (mainSettings.EnableXInput && (inputDpadUp || inputDpadRight || inputDpadDown || inputDpadLeft) && !anyDpadInSnapshot)
                 {
                     if (inputDpadUp)    parts.Add("XInput:DPadUp");
                     if (inputDpadRight) parts.Add("XInput:DPadRight");
@@ -230,12 +230,12 @@ namespace BrivaNix
                     ControllerBinding cb;
                     if (ControllerBinding.TryParse(controllerCode, out cb))
                     {
-                        int jsIdTmp;
+                        int winMMJoyId;
 
                         // Skip WinMM inputs from joysticks that are shadowed by a virtual XInput pad.
                         if (cb.Device.Equals("WinMM", StringComparison.OrdinalIgnoreCase) &&
-                            TryGetWinMMJoyId(cb.Code, out jsIdTmp) &&
-                            shadowSet.Contains(jsIdTmp))
+                            TryGetWinMMJoyId(cb.Code, out winMMJoyId) &&
+                            shadowSet.Contains(winMMJoyId))
                         {
                             continue;
                         }

@@ -278,12 +278,12 @@ namespace BrivaNix
             // 優先: プロファイルごとの JSON パス
             string runtimePath = AppPaths.GetProfileJsonPath(profileName);
             // フォールバック: profiles\<名前>.json（旧形式）
-            string repoPath = Path.Combine(profilesDir, SanitizeProfileKey(profileName) + ".json");
+            string legacyFlatJsonPath = Path.Combine(profilesDir, SanitizeProfileKey(profileName) + ".json");
 
             // The legacy flat file is used only when no per-profile JSON exists yet. Once a
             // per-profile file is written, it takes over.
-            if (File.Exists(repoPath) && !File.Exists(runtimePath))
-                return repoPath;
+            if (File.Exists(legacyFlatJsonPath) && !File.Exists(runtimePath))
+                return legacyFlatJsonPath;
 
             return runtimePath;
         }

@@ -57,9 +57,9 @@ namespace BrivaNix
                 var confirm = MessageBox.Show(this, Strings.SettingsHidHideEnableConfirmMessage, Strings.SettingsHidHideEnableConfirmTitle,
                     MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
                 if (confirm != DialogResult.Yes) return;
-                if (!HidHideCli.TryCloakOn(out var rrOn))
+                if (!HidHideCli.TryCloakOn(out var cloakOnResult))
                 {
-                    ShowHidHideCliError(rrOn);
+                    ShowHidHideCliError(cloakOnResult);
                     return;
                 }
                 _cloakDesiredOn = true;
@@ -71,9 +71,9 @@ namespace BrivaNix
             }
 
             // OFF: always allowed
-            if (!HidHideCli.TryCloakOff(out var rrOff))
+            if (!HidHideCli.TryCloakOff(out var cloakOffResult))
             {
-                ShowHidHideCliError(rrOff);
+                ShowHidHideCliError(cloakOffResult);
             }
             _cloakDesiredOn = false;
             try { if (_workingSettings != null) _workingSettings.EnableHidHide = false; } catch { }
