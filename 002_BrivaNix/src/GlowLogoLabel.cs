@@ -114,6 +114,15 @@ namespace BrivaNix
                     }
                 }
 
+                // Drawn before the fill and one pixel higher, so the fill covers all of the
+                // highlight but a thin top edge.
+                using (SolidBrush highlight = new SolidBrush(palette.Highlight))
+                {
+                    Rectangle top = rect;
+                    top.Offset(0, -1);
+                    g.DrawString(text, font, highlight, top, format);
+                }
+
                 // The gradient brush spans the whole rect, so the colour at the glyphs depends on
                 // where the text sits vertically.
                 if (GradientEnabled)
@@ -131,15 +140,6 @@ namespace BrivaNix
                 {
                     using (SolidBrush solid = new SolidBrush(palette.Top))
                         g.DrawString(text, font, solid, rect, format);
-                }
-
-                // Drawn last and one pixel higher, so only a thin top edge of the highlight
-                // remains visible above the fill.
-                using (SolidBrush highlight = new SolidBrush(palette.Highlight))
-                {
-                    Rectangle top = rect;
-                    top.Offset(0, -1);
-                    g.DrawString(text, font, highlight, top, format);
                 }
             }
         }

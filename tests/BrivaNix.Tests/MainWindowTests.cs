@@ -171,6 +171,27 @@ public sealed class MainWindowTests : IDisposable
         Assert.Contains(Strings.AutoSaveRestoreProfileTitle, asked);
     }
 
+    [Fact]
+    public void HeaderLogoFillIsCoveredOnlyAtItsTopEdgeByTheHighlight()
+    {
+        Run(f =>
+        {
+            var label = Get<GlowLogoLabel>(f, "labelHeader");
+            using var shot = new System.Drawing.Bitmap(label.Width, label.Height);
+            label.DrawToBitmap(shot, new System.Drawing.Rectangle(0, 0, label.Width, label.Height));
+            // The highlight is near white; the default violet-to-pink fill keeps green low.
+            int highlight = 0, fill = 0;
+            for (int x = 0; x < shot.Width; x++)
+                for (int y = 0; y < shot.Height; y++)
+                {
+                    var c = shot.GetPixel(x, y);
+                    if (c.G > 200) highlight++;
+                    else if (c.R > 200 && c.G < 140) fill++;
+                }
+            Assert.True(fill > 2 * highlight, $"{fill} fill pixels, {highlight} highlight pixels");
+        });
+    }
+
     private static readonly Queue<string> Texts = new Queue<string>();
 
     /// <summary>

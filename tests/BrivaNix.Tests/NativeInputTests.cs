@@ -87,4 +87,24 @@ public class NativeInputTests
         Assert.Equal(new[] { "up WinMM:J2:B3", "up WinMM:J2:POV:R" }, got.Skip(3).Take(2).OrderBy(x => x));
         Assert.Equal(new NonXInputAnalogState(short.MinValue, short.MaxValue, 0, 0, 255, 0), analog[0]);
     }
+
+    [Fact]
+    public void HidValueCaps_AreReadAtTheOffsetsHidDllFillsThem()
+    {
+        // A hat switch (usage 0x39) with logical range 0..7: the range sits at 40 and 44 of the
+        // 72-byte native entry, the usage union at 56.
+        IntPtr native = Marshal.AllocHGlobal(72);
+        try
+        {
+            for (int i = 0; i < 72; i++) Marshal.WriteByte(native, i, 0);
+            Marshal.WriteInt32(native, 44, 7);
+            Marshal.WriteInt16(native, 56, 0x39);
+            var caps = Marshal.PtrToStructure<HidNative.HIDP_VALUE_CAPS>(native);
+            Assert.Equal((72, 0x39, 0, 7), (Marshal.SizeOf<HidNative.HIDP_VALUE_CAPS>(), (int)caps.Union.NotRange.Usage, caps.LogicalMin, caps.LogicalMax));
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(native);
+        }
+    }
 }

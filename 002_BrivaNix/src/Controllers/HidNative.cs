@@ -156,14 +156,14 @@ namespace BrivaNix.Controllers
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
             public ushort[] Reserved2;
 
-            public HIDP_VALUE_CAPS_UNION Union;
-
             public int UnitsExp;
             public int Units;
             public int LogicalMin;
             public int LogicalMax;
             public int PhysicalMin;
             public int PhysicalMax;
+
+            public HIDP_VALUE_CAPS_UNION Union;
         }
 
         [StructLayout(LayoutKind.Explicit)]
